@@ -1,0 +1,26 @@
+using BubblePop.GameModel.Particles;
+using BubblePop.GameModel.Particles.ParticleModifiers;
+using BubblePop.GameModel.Particles.ParticleModifiers.ForceFields;
+using BubblePop.GameModel.Particles.ParticleModifiers.RadialForceFields;
+
+using System.Xml.Serialization;
+using Microsoft.Xna.Framework.Graphics;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Content;
+using ProjectMercury.Emitters;
+using ProjectMercury.Renderers;
+
+namespace BubblePop
+{
+    public static class Extensions
+    {
+        /// <summary>
+        /// Each component is cast to int, which truncates toward zero: (2.7, -1.7) becomes (2, -1),
+        /// not (3, -2).
+        /// </summary>
+        public static Point ToPoint(this Vector2 vector)
+        {
+            return new Point((int)vector.X, (int)vector.Y);
+        }
+    }
+}

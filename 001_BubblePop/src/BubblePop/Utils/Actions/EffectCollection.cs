@@ -1,0 +1,66 @@
+using System;
+using System.Linq;
+namespace BubblePop.Utils.Actions
+{
+    /// <summary>
+    /// Runs its child effects one after another. Only the first unfinished child steps each frame.
+    /// </summary>
+    public class EffectCollection : EffectStep
+    {
+
+        protected BaseEffect[] MyActions;
+
+        public EffectCollection(BaseEffect[] actions) : base(TimeSpan.FromSeconds(0))
+        {
+            this.MyActions = actions;
+        }
+
+        public override void InitializeTarget(Sprite target)
+        {
+            base.InitializeTarget(target);
+            TimeSpan duration = TimeSpan.FromSeconds(0);
+            foreach (BaseEffect action in this.MyActions)
+            {
+                action.InitializeTarget(Owner);
+                // Duration.Add returns a new value that is thrown away, so the child durations are
+                // not changed and the total stays zero.
+                if (action is EffectStep)
+                {
+                    ((EffectStep)action).Duration.Add(duration);
+                }
+            }
+            this.Duration = duration;
+        }
+
+        public override void Step(TimeSpan gameTime)
+        {
+
+            for (int i = 0; i < this.MyActions.Length; i++)
+            {
+                BaseEffect action = this.MyActions[i];
+                if (!action.IsEnd)
+                {
+                    action.Step(gameTime);
+                    if (action.IsEnd && i < (this.MyActions.Length - 1))
+                    {
+                        // The next child is set up again when it starts, so effects such as MoveTo
+                        // read the sprite's state at that moment, not at the start of the
+                        // sequence.
+                        this.MyActions[i + 1].InitializeTarget(this.Owner);
+                    }
+                    break;
+                }
+            }
+        }
+
+        public override bool IsEnd
+        {
+
+            get
+            {
+                // Ends only when all children have ended; an empty array counts as ended at once.
+                return this.MyActions.All<BaseEffect>(action => action.IsEnd);
+            }
+        }
+    }
+}
