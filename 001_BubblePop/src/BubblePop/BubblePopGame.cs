@@ -5,15 +5,10 @@ using Microsoft.Xna.Framework.Content;
 using Salad;
 
 using Wombat;
-using Wombat.Analytics;
-using Wombat.Social;
 
 using Color = Microsoft.Xna.Framework.Color;
 using Microsoft.Xna.Framework.Graphics;
-using Salad.JSON;
-using Wombat.Obfu;
 
-using Net = Microsoft.Xna.Framework.Net;
 
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
@@ -29,6 +24,42 @@ namespace BubblePop
         public static bool BUBBLE_POP_STAR = true;
         private List<Asset> Assets;
 
+        public BubblePopGame()
+            : base("BubblePop", DisplayOrientation.LandscapeLeft | DisplayOrientation.LandscapeRight, Color.Black, Color.White)
+        {
+            // Components are added in slide order: a screen later in the list enters from the right.
+            AddLoadingScreenComponent(new LoadingScreen(this));
+            AddSaladComponent("mainMenu", new MainMenu(this));
+            AddSaladComponent("packScreen", new Screens.PackScreen(this));
+            AddSaladComponent("levelScreen", new Screens.LevelsScreen(this));
+            AddSaladComponent("gameModel", new GameModel.GameModelUI(this));
+
+            // The title and first background show on the loading screen, so they load first;
+            // every other picture in the content folder follows.
+            Assets = new List<Asset>
+            {
+                new Asset("title", AssetType.Texture, LoadType.PreLoad),
+                new Asset("background0", AssetType.Texture, LoadType.PreLoad),
+            };
+            string contentFolder = System.IO.Path.Combine(AppContext.BaseDirectory, Content.RootDirectory);
+            foreach (string file in System.IO.Directory.GetFiles(contentFolder, "*.png", System.IO.SearchOption.AllDirectories))
+            {
+                string name = System.IO.Path.ChangeExtension(System.IO.Path.GetRelativePath(contentFolder, file), null).Replace('\\', '/');
+                if (name != "title" && name != "background0")
+                    Assets.Add(new Asset(name, AssetType.Texture));
+            }
+            foreach (string font in new[] { "fonts/derza22", "fonts/derza32", "fonts/derza56", "fonts/derza76" })
+                Assets.Add(new Asset(font, AssetType.Font));
+            foreach (string sound in new[] { "button", "pop1", "pop2", "pop3", "powerup1", "powerup2", "powerup3", "levelcomplete", "star" })
+                Assets.Add(new Asset("sounds/" + sound, AssetType.SoundEffect));
+            Assets.Add(new Asset("sounds/menusong", AssetType.Song));
+            Assets.Add(new Asset("sounds/gamesong", AssetType.Song));
+            Assets.Add(new Asset(SetupWombat));
+            // Last, so that AssetHelper.Loaded only turns true once the saved settings are in.
+            Assets.Add(new Asset(LoadSavedGame));
+            AssetHelper.Initialize(this, Content, Assets);
+        }
+
         protected override void OnActivated(Object sender, EventArgs args)
         {
             base.OnActivated(sender, args);
@@ -36,7 +67,7 @@ namespace BubblePop
                 ((MainMenu)this["mainMenu"]).ShowingRateTask = false;
         }
 
-        protected override void OnExiting(Object sender, EventArgs args)
+        protected override void OnExiting(Object sender, ExitingEventArgs args)
         {
             base.OnExiting(sender, args);
 
@@ -128,7 +159,7 @@ namespace BubblePop
 
         static void SetupWombat(SaladGame game, ContentManager content)
         {
-            WombatLib.Initialize("YOUR_WOMBAT_APP_KEY");
+            Wombat.WombatLib.Initialize("YOUR_WOMBAT_APP_KEY");
         }
 
         /// <summary>

@@ -1,14 +1,9 @@
 using BubblePop.GameModel.Particles;
-using BubblePop.GameModel.Particles.ParticleModifiers;
-using BubblePop.GameModel.Particles.ParticleModifiers.ForceFields;
-using BubblePop.GameModel.Particles.ParticleModifiers.RadialForceFields;
 
 using System.Xml.Serialization;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
-using ProjectMercury.Emitters;
-using ProjectMercury.Renderers;
 
 namespace BubblePop
 {

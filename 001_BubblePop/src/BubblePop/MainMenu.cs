@@ -4,19 +4,13 @@ using Wombat;
 using Salad;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using Salad.Tweening;
 using BubblePop.GameModel;
-using BubblePop.GameModel.Bubbles;
 using BubblePop.Utils;
 using BubblePop.Utils.Actions;
-using Salad.ExtensionMethods;
-using Salad.Drawing;
 using BubblePop.Screens;
-using Salad.Drawing.Text;
 using Android.Content;
 using Android.App;
 using Android.Net;
-using BubblePop.GameModel.Collectables;
 
 namespace BubblePop
 {
@@ -235,7 +229,7 @@ namespace BubblePop
             frameLayout.AddRule(global::Android.Widget.LayoutRules.AlignParentTop);
             frameLayout.AddRule(global::Android.Widget.LayoutRules.AlignParentLeft);
             ((global::Android.Views.ViewGroup.MarginLayoutParams)frameLayout).SetMargins(40, 0, 0, 0);
-            cornerAdView.WombatAdType = Wombat.WombatAdType.ListView;
+            cornerAdView.WombatAdType = Wombat.WombatAdType.Win8LargeFlag210x280;
             cornerAdView.WombatAppKey = "YOUR_WOMBAT_APP_KEY";
             MainActivity.Instance.RootLayout.AddView(cornerAdView, frameLayout);
         }

@@ -67,7 +67,7 @@ namespace Salad
             batch = game.gameBatch;
         }
 
-        public void InitializeDrawMode(DrawMode drawMode, GameButton[] buttons)
+        public void InitializeDrawMode(DrawMode drawMode, params GameButton[] buttons)
         {
             if (buttons == null)
             {

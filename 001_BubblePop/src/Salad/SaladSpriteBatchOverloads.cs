@@ -210,6 +210,14 @@ namespace Salad
 
         }
 
+        // Texture draw without effects and depth, which SpriteBatch has no overload for
+        public void Draw(Texture2D texture, Vector2 position, Rectangle? sourceRectangle, Color color, float rotation, Vector2 origin, Vector2 scale)
+        {
+
+            Draw(texture, position, sourceRectangle, color, rotation, origin, scale, SpriteEffects.None, 0f);
+
+        }
+
 
 
 
@@ -267,7 +275,7 @@ namespace Salad
             }
 
             // Draw according to mode
-            if (mode == FontMode.None)
+            if (mode == FontMode.LeftJustify)
             {
                 // A mode not listed here draws nothing, but resized is still returned.
                 DrawString(font, str, pos, color);
@@ -391,7 +399,7 @@ namespace Salad
             }
 
             // Draw according to mode
-            if (mode == FontMode.None)
+            if (mode == FontMode.LeftJustify)
             {
                 DrawString(font, str, pos, color);
             }
@@ -514,10 +522,10 @@ namespace Salad
                     // Create new vector based off of hAlign
                     Vector2 pos = new Vector2(0.0f, 0.0f);
                     // For Center and RightJustify, X is set per line below.
-                    if (item.hAlign == FontMode.None) { pos.X = item.rect.X; }
+                    if (item.hAlign == FontMode.LeftJustify) { pos.X = item.rect.X; }
 
                     // Set according to vAlign
-                    if (item.vAlign == VerticalAlign.Base) { pos.Y = item.rect.Y; }
+                    if (item.vAlign == VerticalAlign.Top) { pos.Y = item.rect.Y; }
                     else if (item.vAlign == VerticalAlign.Center) { pos.Y = item.rect.Y + item.rect.Height / 2 - ((breaks.Count * font.LineHeight) / 2f * scale); }
                     else if (item.vAlign == VerticalAlign.Bottom) { pos.Y = item.rect.Y + item.rect.Height - ((breaks.Count * font.LineHeight - font.LineHeight + font.Base) * scale); }
 
@@ -654,10 +662,10 @@ namespace Salad
 
                 // Create new vector based off of hAlign
                 Vector2 pos = new Vector2(0.0f, 0.0f);
-                if (hAlign == FontMode.None) { pos.X = rect.X; }
+                if (hAlign == FontMode.LeftJustify) { pos.X = rect.X; }
 
                 // Set according to vAlign
-                if (vAlign == VerticalAlign.Base) { pos.Y = rect.Y; }
+                if (vAlign == VerticalAlign.Top) { pos.Y = rect.Y; }
                 else if (vAlign == VerticalAlign.Center) { pos.Y = rect.Y + rect.Height / 2 - ((breaks.Count * font.LineHeight) / 2f * scale); }
                 else if (vAlign == VerticalAlign.Bottom) { pos.Y = rect.Y + rect.Height - ((breaks.Count * font.LineHeight - font.LineHeight + font.Base) * scale); }
 

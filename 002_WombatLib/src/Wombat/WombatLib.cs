@@ -137,8 +137,10 @@ namespace Wombat
 	
 	public static class WombatLib {
 		private static readonly string GENERAL_SESSION_ERROR = "Error Reporting Session";
-        private static readonly string SESSION_URL = "https://data.adnetwork.example/session";
-        private static readonly string ADREQ_URL = "https://data.adnetwork.example/adrequest";
+        // WOMBAT_SERVER_URL points the client at another server (e.g. the stand-in in stubs/AdServer).
+        private static readonly string SERVER_URL = System.Environment.GetEnvironmentVariable("WOMBAT_SERVER_URL") ?? "https://data.adnetwork.example";
+        private static readonly string SESSION_URL = SERVER_URL + "/session";
+        private static readonly string ADREQ_URL = SERVER_URL + "/adrequest";
 		
 		private static System.Random rand = new System.Random();
 		private static WombatState stateData;

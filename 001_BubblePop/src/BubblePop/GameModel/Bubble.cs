@@ -3,8 +3,6 @@ using Microsoft.Xna.Framework;
 using BubblePop.Utils;
 using Salad;
 
-using Wombat.Obfu;
-using Salad.JSON;
 
 namespace BubblePop.GameModel
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using BubblePop.Actions;
 using BubblePop.Utils;
 using BubblePop.Utils.Actions;
 using Microsoft.Xna.Framework;

@@ -6,12 +6,10 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Input.Touch;
 using Newtonsoft.Json;
-using BubblePop.GameModel.Actions;
 using BubblePop.GameModel.Particles;
 using BubblePop.Utils;
 using BubblePop.Utils.Actions;
 using Salad;
-using Salad.ScoreSystem;
 using BubblePop.Screens;
 using Wombat;
 using WombatLib;
@@ -297,7 +295,7 @@ namespace BubblePop.GameModel
             // RemoveAdvertising must run first so that only one ad view is ever attached to the
             // root layout.
             wombatAdView = new WombatAdView(MainActivity.Instance);
-            wombatAdView.WombatAdType = WombatAdType.Rectangle;
+            wombatAdView.WombatAdType = WombatAdType.Web300x250;
             wombatAdView.WombatAppKey = "YOUR_WOMBAT_APP_KEY";
 
             Rectangle? adPlacement = GetAndroidAdLocation(300, 250, new Rectangle(1182, 575, 383, 335));
@@ -1811,10 +1809,8 @@ namespace BubblePop.GameModel
         /// </summary>
         public override void LoadSettings(Dictionary<string, object> dict)
         {
-            GameInProgress = (bool) dict["GameInProgress"];
             bool isRandomMode = (bool) dict["IsRandomMode"];
             GameDifficulty = (GameDifficulty) Convert.ToInt32(dict["GameDifficulty"]);
-            GameOver = (bool)dict["ShowGameOver"];
 
             if (!isRandomMode)
             {
@@ -1832,6 +1828,9 @@ namespace BubblePop.GameModel
                 InitRandomGame();
             }
 
+            // Applied after the reset above, which would otherwise overwrite both.
+            GameInProgress = (bool) dict["GameInProgress"];
+            GameOver = (bool)dict["ShowGameOver"];
             if (GameOver)
             {
                 gameOverTimer = GAME_OVER_TIME;

@@ -6,11 +6,8 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Graphics;
 
-using ProjectMercury.Emitters;
-using ProjectMercury.Modifiers;
 
 using Salad;
-using Salad.ScreenTransitioning;
 
 using BubblePop.GameModel.Particles;
 

@@ -1,4 +1,3 @@
-using BubblePop.GameModel.Bubbles;
 
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;

@@ -7,11 +7,8 @@ using Android.Content;
 using Android.Net;
 using Microsoft.Xna.Framework.Input;
 using BubblePop.GameModel;
-using Salad.GamerServicesDummy;
 using BubblePop.Utils;
 using System.Resources;
-using Salad.ExtensionMethods;
-using Salad.Drawing;
 
 namespace BubblePop.Screens
 {

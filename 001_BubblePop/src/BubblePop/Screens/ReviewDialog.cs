@@ -4,7 +4,6 @@ using BubblePop.GameModel;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input.Touch;
 using Android.Net;
-using BubblePop.Screens.GamePlay;
 using Salad;
 using Android.App;
 using Microsoft.Xna.Framework.Graphics;

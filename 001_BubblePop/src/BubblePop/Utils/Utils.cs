@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using BubblePop.GameModel;
-using BubblePop.Screens.GamePlay.EndGame;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input.Touch;
 using Salad;

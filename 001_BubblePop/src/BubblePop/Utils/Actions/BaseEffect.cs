@@ -10,7 +10,7 @@ namespace BubblePop.Utils.Actions
     {
 
         private bool isEnd;
-        private BubblePop.Utils.Actions.Sprite owner;
+        private Sprite owner;
 
         protected BaseEffect()
         {

@@ -10,7 +10,7 @@ namespace BubblePop.Utils.Actions
 
         protected BaseEffect[] MyActions;
 
-        public EffectCollection(BaseEffect[] actions) : base(TimeSpan.FromSeconds(0))
+        public EffectCollection(params BaseEffect[] actions) : base(TimeSpan.FromSeconds(0))
         {
             this.MyActions = actions;
         }

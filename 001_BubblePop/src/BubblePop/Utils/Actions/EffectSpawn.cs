@@ -10,7 +10,7 @@ namespace BubblePop.Utils.Actions
 
         protected BaseEffect[] MyActions;
 
-        public EffectSpawn(BaseEffect[] actions)
+        public EffectSpawn(params BaseEffect[] actions)
         {
             this.MyActions = actions;
         }
