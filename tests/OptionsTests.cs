@@ -316,8 +316,11 @@ namespace BubblePop.Tests
             else if (kind == "other version")
                 File.WriteAllText(GameHost.SettingsFile, text.Replace("<Version>" + AppSettings.CUR_UPDATE + "<", "<Version>99<"));
             else
+            {
                 File.WriteAllText(GameHost.SettingsFile, System.Text.RegularExpressions.Regex.Replace(text,
                     "<(CurrentGameData|PlayerInfo|LocalHighScoreData)[^>]*?(/>|>.*?</\\1>)", "", System.Text.RegularExpressions.RegexOptions.Singleline));
+                Assert.DoesNotContain("PlayerInfo", SettingsText());
+            }
 
             GameHost.Do(AppSettingsManager.LoadSettings);
             bool defaults = kind != "null dictionaries";
