@@ -33,7 +33,7 @@ namespace BubblePop.Tests
 
     public class WombatLibTests
     {
-        static WombatAdServer Server;
+        internal static WombatAdServer Server;
 
         // One server for the whole assembly, started before anything touches WombatLib, which
         // reads WOMBAT_SERVER_URL once.

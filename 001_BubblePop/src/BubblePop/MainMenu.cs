@@ -324,6 +324,7 @@ namespace BubblePop
             else if (button == SMALL_CLASSIC_BUTTON || button == CLASSIC_BUTTON)
             {
                 AppSettingsManager.AppSettings.ClassicMode = true;
+                RemoveAdvertising();
                 difficultyDialog.ChildFadeIn();
             }
             else if (button == OPTIONS_BUTTON)
