@@ -8,10 +8,9 @@ server=$!
 trap 'kill $server 2>/dev/null' EXIT
 trap 'exit 130' INT TERM
 export WOMBAT_SERVER_URL=http://127.0.0.1:8123 ALSOFT_DRIVERS=null
-# The songs load relative to the working directory, so the game runs from its output folder.
-cd 001_BubblePop/bin/Debug/net10.0 || exit 1
 if [ -n "$DISPLAY" ]; then
-    dotnet BubblePop.dll
+    dotnet run --no-build --project 001_BubblePop
 else
-    xvfb-run -a -s "-screen 0 1280x720x24" dotnet BubblePop.dll
+    # The game asks for a full screen, so the virtual screen takes the game's own size.
+    xvfb-run -a -s "-screen 0 800x480x24" dotnet run --no-build --project 001_BubblePop
 fi

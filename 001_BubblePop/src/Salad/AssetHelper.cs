@@ -117,7 +117,8 @@ namespace Salad
                         return Enumerable.Range(0, SOUND_INSTANCES).Select(i => effect.CreateInstance()).ToArray();
                     }
                 case AssetType.Song:
-                    return Song.FromUri(name, new Uri(content.RootDirectory + "/" + name + ".ogg", UriKind.Relative));
+                    // An absolute path, since a relative one is read from the working directory
+                    return Song.FromUri(name, new Uri(System.IO.Path.Combine(AppContext.BaseDirectory, content.RootDirectory, name + ".ogg")));
                 default:
                     return content.Load<Texture2D>(name);
             }
