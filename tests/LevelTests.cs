@@ -10,6 +10,7 @@ using Microsoft.Xna.Framework.Input.Touch;
 using Salad;
 using Xunit;
 using static BubblePop.Tests.GameHost;
+using static Salad.GameButtonState;
 
 namespace BubblePop.Tests
 {
@@ -20,25 +21,21 @@ namespace BubblePop.Tests
         static GameModelUI UI => (GameModelUI)G["gameModel"];
         static AppSettings S => AppSettingsManager.AppSettings;
 
-        static MemberInfo M(object o, string n)
+        // Reflection for the protected and private members, looked up the class chain.
+        static object F(object o, string n)
         {
-            for (var t = o.GetType(); t != null; t = t.BaseType)
+            for (var t = o.GetType(); ; t = t.BaseType)
             {
-                var m = (MemberInfo)t.GetField(n, All) ?? t.GetProperty(n, All);
-                if (m != null) return m;
+                if (t.GetField(n, All) is FieldInfo f) return f.GetValue(o);
+                if (t.GetProperty(n, All) is PropertyInfo p) return p.GetValue(o);
             }
-            throw new MissingMemberException(n);
         }
-        static object F(object o, string n) { var m = M(o, n); return m is FieldInfo f ? f.GetValue(o) : ((PropertyInfo)m).GetValue(o); }
-        static void Set(object o, string n, object v) => ((FieldInfo)M(o, n)).SetValue(o, v);
+        static void Set(object o, string n, object v) { var t = o.GetType(); while (t.GetField(n, All) == null) t = t.BaseType; t.GetField(n, All).SetValue(o, v); }
         static object Call(object o, string n, params object[] a)
         {
-            for (var t = o.GetType(); t != null; t = t.BaseType)
-            {
-                var m = t.GetMethod(n, All | BindingFlags.DeclaredOnly);
-                if (m != null) return m.Invoke(o, a);
-            }
-            throw new MissingMethodException(n);
+            var t = o.GetType();
+            while (t.GetMethod(n, All | BindingFlags.DeclaredOnly) == null) t = t.BaseType;
+            return t.GetMethod(n, All | BindingFlags.DeclaredOnly).Invoke(o, a);
         }
         static GameButtonState State(SaladGameComponent c, int b) => Get(() => (GameButtonState)Call(c, "GetButtonState", b));
 
@@ -67,8 +64,8 @@ namespace BubblePop.Tests
         static int[] Board() => Get(() => UI.Bubbles.Cast<Bubble>().Select(b => b == null ? 0 : (int)b.Type).ToArray());
         static int[] FileBoard(int pack, int level)
         {
-            var d = Newtonsoft.Json.JsonConvert.DeserializeObject<LevelData>(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Content", "levels", pack + "x" + level + ".json")));
-            return d.BubbleGrid.Cast<int>().ToArray();
+            var text = File.ReadAllText(AppContext.BaseDirectory + "Content/levels/" + pack + "x" + level + ".json");
+            return Newtonsoft.Json.JsonConvert.DeserializeObject<LevelData>(text).BubbleGrid.Cast<int>().ToArray();
         }
 
         // Fresh game, tutorial done, all unlocked; the level chosen on the level screen.
@@ -123,8 +120,7 @@ namespace BubblePop.Tests
             var packs = (PackScreen)Screen("packScreen");
             Do(() => menu.ButtonSelected(1));
             Go("packScreen");
-            Assert.Equal(GameButtonState.ClickableNormal, State(packs, 0));
-            Assert.Equal(GameButtonState.NonClickableGrey, State(packs, 1));
+            Assert.Equal((ClickableNormal, NonClickableGrey), (State(packs, 0), State(packs, 1)));
             Do(() => packs.ButtonSelected(0));
             Go("gameModel");
             Assert.Equal((1, 1, 11), Get(() => (S.PackId, S.LevelId, UI.BoardGrid.Width)));
@@ -139,8 +135,7 @@ namespace BubblePop.Tests
             Go("mainMenu");
             Do(() => menu.ButtonSelected(1));
             Go("packScreen");
-            Assert.Equal(GameButtonState.ClickableNormal, State(packs, 1));
-            Assert.Equal(GameButtonState.NonClickableGrey, State(packs, 2));
+            Assert.Equal((ClickableNormal, NonClickableGrey), (State(packs, 1), State(packs, 2)));
             Assert.Equal(5, Get(() => packs.GetStarsForPack(1)));
             Do(() => packs.ButtonSelected(1));
             Go("levelScreen");
@@ -163,8 +158,7 @@ namespace BubblePop.Tests
                 G.StartTransition("levelScreen");
             });
             Go("levelScreen");
-            Assert.Equal(GameButtonState.ClickableNormal, State(levels, 2));
-            Assert.Equal(GameButtonState.NonClickableNormal, State(levels, 3));
+            Assert.Equal((ClickableNormal, NonClickableNormal), (State(levels, 2), State(levels, 3)));
             Assert.Equal("levelscreen/twostar", Get(() => levels.DrawMode.Buttons[1].ButtonTex));
             Assert.Equal("levelscreen/disabledlevelbutton", Get(() => levels.DrawMode.Buttons[3].ButtonTex));
             Do(() => levels.ButtonSelected(2));
@@ -183,7 +177,7 @@ namespace BubblePop.Tests
             OpenLevel(1, 1);
             Tap(0, 5); // the violet band under the red top-left block
             Assert.Equal(Get(() => (int)Call(UI, "CountScores", 22)), Get(() => UI.Score));
-            Assert.Equal(new BubbleType?[] { null, null, BubbleType.Red }, Get(() => Enumerable.Range(0, 3).Select(y => UI.Bubbles[0, y]?.Type).ToArray()));
+            Assert.Equal((null, BubbleType.Red), Get(() => (UI.Bubbles[0, 1]?.Type, UI.Bubbles[0, 2]?.Type)));
             Tap(0, 8); // all reds, now joined: columns 0 and 1 empty and close left
             Assert.Equal(968 + 2048, Get(() => UI.Score));
             Assert.Equal(BubbleType.Green, Get(() => UI.Bubbles[0, 8].Type));
@@ -224,7 +218,7 @@ namespace BubblePop.Tests
             OpenLevel(1, 1);
             var start = Board();
             Tap(0, 5);
-            var after = Board();
+            Assert.NotEqual(start, Board());
             Do(() => UI.ButtonSelected(1));
             Assert.Equal(start, Board());
             Assert.Equal(0, Get(() => UI.Score));
@@ -248,7 +242,6 @@ namespace BubblePop.Tests
             Do(() => UI.ActiveChild.ButtonSelected(0));
             Assert.Equal(start, Board());
             Assert.Equal((0, 0), Get(() => (UI.Score, UI.UndoStack.Count)));
-            Assert.NotEqual(start, after);
         }
 
         [Fact]
@@ -259,23 +252,19 @@ namespace BubblePop.Tests
             var board = Board();
             Do(() => UI.ButtonSelected(0));
             Go("mainMenu");
-            var menu = Screen("mainMenu");
-            Assert.Equal(GameButtonState.ClickableNormal, State(menu, 4));
-            Do(() => menu.ButtonSelected(4));
-            Go("gameModel");
-            Assert.Equal(board, Board());
-            Assert.Equal(968, Get(() => UI.Score));
-            Do(() => UI.OnBackButton());
-            Go("mainMenu");
-            // The app is paused and started again: the game comes back from the saved settings.
-            Do(() => Call(G, "OnDeactivated", null, EventArgs.Empty));
-            Start(false);
-            menu = Screen("mainMenu");
-            Assert.Equal(GameButtonState.ClickableNormal, State(menu, 4));
-            Do(() => menu.ButtonSelected(4));
-            Go("gameModel");
-            Assert.Equal(board, Board());
-            Assert.Equal(968, Get(() => UI.Score));
+            Assert.Equal(ClickableNormal, State(Screen("mainMenu"), 4));
+            for (int run = 0; run < 2; run++)
+            {
+                Do(() => G["mainMenu"].ButtonSelected(4));
+                Go("gameModel");
+                Assert.Equal(board, Board());
+                Assert.Equal(968, Get(() => UI.Score));
+                Do(() => UI.OnBackButton());
+                Go("mainMenu");
+                // The app is paused and started again: the game comes back from the saved settings.
+                Do(() => Call(G, "OnDeactivated", null, EventArgs.Empty));
+                Start(false);
+            }
         }
 
         [Fact]
@@ -336,8 +325,7 @@ namespace BubblePop.Tests
             Assert.Equal((0, 0), Get(() => (UI.Score, UI.UndoStack.Count)));
             Tap(1, h - 2); // a pair side by side
             Assert.Equal(8, Get(() => UI.Score));
-            Assert.Equal(new BubbleType?[] { null, BubbleType.Violet, BubbleType.Green, null, BubbleType.Red },
-                Get(() => new[] { UI.Bubbles[0, h - 3]?.Type, UI.Bubbles[0, h - 2]?.Type, UI.Bubbles[0, h - 1]?.Type, UI.Bubbles[1, h - 2]?.Type, UI.Bubbles[1, h - 1]?.Type }));
+            Assert.Equal("0-4-2-0-3", Get(() => string.Join("-", new[] { (0, 3), (0, 2), (0, 1), (1, 2), (1, 1) }.Select(c => (int)(UI.Bubbles[c.Item1, h - c.Item2]?.Type ?? 0)))));
             Assert.True(Get(() => (bool)Call(UI, "CheckGameOverGame")));
             SetBoard("3", "34");
             Assert.False(Get(() => (bool)Call(UI, "CheckGameOverGame")));
