@@ -72,6 +72,10 @@ namespace BubblePop.Tests
         /// </summary>
         public static void Stop()
         {
+            // The old window's views go, as when Android destroys an activity, so ad views stop asking.
+            var root = MainActivity.Instance?.RootLayout;
+            while (root != null && root.ChildCount > 0)
+                root.RemoveView(root.GetChildAt(0));
             if (Game != null)
             {
                 Game.Dispose();

@@ -160,9 +160,9 @@ namespace BubblePop.Tests
             // Removed views drop their children and ask no more.
             root.RemoveView(first);
             root.RemoveView(second);
-            int requests = Count("/adrequest?");
+            int requests = Count("/adrequest?", key);
             Thread.Sleep(1000);
-            Assert.Equal(requests, Count("/adrequest?"));
+            Assert.Equal(requests, Count("/adrequest?", key));
             Assert.Equal(0, first.ChildCount);
         }
 
