@@ -61,6 +61,12 @@ namespace BubblePop.Tests
             Settle();
         }
 
+        static int AdViews()
+        {
+            var root = MainActivity.Instance.RootLayout;
+            return Enumerable.Range(0, root.ChildCount).Count(i => root.GetChildAt(i) is WombatLib.WombatAdView);
+        }
+
         static int[] Board() => Get(() => UI.Bubbles.Cast<Bubble>().Select(b => b == null ? 0 : (int)b.Type).ToArray());
         static int[] FileBoard(int pack, int level)
         {
@@ -233,11 +239,13 @@ namespace BubblePop.Tests
             Assert.Equal(start, Board());
 
             Tap(0, 5); Tap(0, 8);
+            Assert.Equal(1, AdViews());
             var undo = Get(() => UI.DrawMode.Buttons[1].Center);
             Touch(TouchLocationState.Pressed, undo);
             for (int i = 0; i < 12; i++)
                 Touch(TouchLocationState.Moved, undo, 0.1); // held down for 1.2 s
             Assert.IsType<ConfirmDialog>(Get(() => UI.ActiveChild));
+            Assert.Equal(0, AdViews()); // the native banner would cover the dialog
             RunFor(0.8);
             Do(() => UI.ActiveChild.ButtonSelected(0));
             Assert.Equal(start, Board());

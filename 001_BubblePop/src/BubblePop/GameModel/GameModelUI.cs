@@ -373,6 +373,7 @@ namespace BubblePop.GameModel
                 if (undoTimer > UNDO_TIME)
                 {
                     buttonSelected[UNDO_BUTTON] = false;
+                    RemoveAdvertising();
                     confirmDialog.ChildFadeIn();
                     undoTimer = TimeSpan.Zero;
                 }
