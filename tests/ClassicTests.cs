@@ -160,8 +160,7 @@ namespace BubblePop.Tests
             Assert.False(GameHost.Get(() => Scores.GetLocalScores(8, 5, window)));
 
             // Saved on pause through LocalHighScoreData; a restart loads it and does not seed again.
-            GameHost.Do(() => typeof(BubblePopGame).GetMethod("OnDeactivated", BindingFlags.NonPublic | BindingFlags.Instance)
-                .Invoke(GameHost.Game, new object[] { null, EventArgs.Empty }));
+            GameHost.Pause();
             GameHost.Start(false);
             Assert.Equal(before, Local().Select(r => r.Name + r.Score));
         }

@@ -88,6 +88,15 @@ namespace BubblePop.Tests
         }
 
         /// <summary>
+        /// Pauses the game as Android does when it leaves the screen: OnDeactivated saves.
+        /// </summary>
+        public static void Pause()
+        {
+            Do(() => typeof(BubblePopGame).GetMethod("OnDeactivated", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(Game, new object[] { Game, EventArgs.Empty }));
+        }
+
+        /// <summary>
         /// Runs frames until the condition holds (checked on the game thread), for at most the
         /// given seconds of real time; the game's clock is real time too.
         /// </summary>

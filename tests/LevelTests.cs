@@ -270,7 +270,7 @@ namespace BubblePop.Tests
                 Do(() => UI.OnBackButton());
                 Go("mainMenu");
                 // The app is paused and started again: the game comes back from the saved settings.
-                Do(() => Call(G, "OnDeactivated", null, EventArgs.Empty));
+                GameHost.Pause();
                 Start(false);
             }
         }

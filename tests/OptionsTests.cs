@@ -25,7 +25,6 @@ namespace BubblePop.Tests
         static void Settle(string name) => GameHost.RunUntil(() => G.TransitionSource == name && !G.IsTransitioning);
 
         // Android pauses the game when another activity starts or the player leaves; the game has no other way in.
-        static void Pause() => GameHost.Do(() => typeof(BubblePopGame).GetMethod("OnDeactivated", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(G, new object[] { G, EventArgs.Empty }));
         static void Exit() => GameHost.Do(() => typeof(BubblePopGame).GetMethod("OnExiting", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(G, new object[] { G, new ExitingEventArgs() }));
 
         static int Intents(string prefix)
@@ -129,7 +128,7 @@ namespace BubblePop.Tests
             GameHost.Do(() => Menu.ActiveChild.ButtonSelected(1));
             Assert.Equal(more + 1, Intents(MoreGames));
 
-            Pause();
+            GameHost.Pause();
             GameHost.Start(false);
             Assert.True(App.ReviewedGameAlready);
         }
@@ -180,7 +179,7 @@ namespace BubblePop.Tests
             GameHost.Do(() => { pack.reviewDialog.ChildFadeIn(); pack.reviewDialog.ButtonSelected(0); });
             Assert.Equal(reviews + 1, Intents(Review));
 
-            Pause();
+            GameHost.Pause();
             GameHost.Start(false);
             Assert.True(App.ShownReviewOnPackScreen && App.ReviewedGameAlready);
         }
@@ -225,7 +224,7 @@ namespace BubblePop.Tests
             // Paused away from the game screen, the game comes back behind the menu.
             GameHost.Do(() => Model.OnBackButton());
             Settle("mainMenu");
-            Pause();
+            GameHost.Pause();
             GameHost.Start(false);
             Assert.Equal("mainMenu", G.TransitionSource);
             Assert.True(Model.GameInProgress);
@@ -248,7 +247,7 @@ namespace BubblePop.Tests
             });
             GameHost.RunUntil(() => Model.ActiveChild is GameOverDialog);
             Assert.Equal(1, App.GamesPlayed);
-            Pause();
+            GameHost.Pause();
 
             GameHost.Start(false);
             Settle("gameModel");
