@@ -78,6 +78,12 @@ namespace BubblePop.Tests
                 root.RemoveView(root.GetChildAt(0));
             if (Game != null)
             {
+                // A song that ends repeats from MonoGame's streaming thread; stopped first and given
+                // a moment, it can't start again while the sound system goes.
+                Microsoft.Xna.Framework.Media.MediaPlayer.IsRepeating = false;
+                Microsoft.Xna.Framework.Media.MediaPlayer.Stop();
+                Thread.Sleep(200);
+                Microsoft.Xna.Framework.Media.MediaPlayer.Stop();
                 Game.Dispose();
                 Game = null;
                 typeof(Microsoft.Xna.Framework.Audio.SoundEffect).Assembly
