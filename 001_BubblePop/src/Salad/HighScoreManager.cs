@@ -25,6 +25,9 @@ namespace Salad
         bool centred;
         int requestedStart;
 
+        // The latest request has its answer; read under lock (this)
+        bool AnswerReady { get { return answered == requested && answer != null; } }
+
         public HighScoreManager(string name)
         {
             this.name = name;
@@ -102,7 +105,7 @@ namespace Salad
         {
             lock (this)
             {
-                if (answered == requested && answer != null)
+                if (AnswerReady)
                     return answer.Start;
                 return centred ? -1 : requestedStart;
             }
@@ -113,7 +116,7 @@ namespace Salad
         {
             lock (this)
             {
-                bool ready = answered == requested && answer != null;
+                bool ready = AnswerReady;
                 index = ready ? answer.Start : 0;
                 return ready;
             }
@@ -124,7 +127,7 @@ namespace Salad
         {
             lock (this)
             {
-                if (answered != requested || answer == null)
+                if (!AnswerReady)
                     return "Loading...";
                 if (answer.Error != null)
                     return answer.Error;
