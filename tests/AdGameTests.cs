@@ -82,7 +82,7 @@ namespace BubblePop.Tests
             var difficulty = GameHost.Active;
             GameHost.Do(() => difficulty.ButtonSelected(0));
             var model = (GameModelUI)GameHost.Screen("gameModel");
-            GameHost.RunUntil(() => GameHost.Game.TransitionSource == "gameModel" && !GameHost.Game.IsTransitioning);
+            GameHost.Settle("gameModel");
             float gameScale = GameHost.Get(() => model.DrawMode.Scale.X);
             float side = Math.Min(383 * gameScale, 335 * gameScale * 300 / 250);
             WombatAdView banner = ShownAd(WombatAdType.Web300x250, side, side * 250 / 300, requests);

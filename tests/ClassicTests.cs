@@ -17,9 +17,6 @@ namespace BubblePop.Tests
         static MainMenu Menu => (MainMenu)GameHost.Game["mainMenu"];
         static HighScoreManager Scores => GameHost.Game.GetScoreManager(GameHost.Game.GameName);
 
-        static void Settled(string screen) =>
-            GameHost.RunUntil(() => GameHost.Game.TransitionSource == screen && !GameHost.Game.IsTransitioning);
-
         // A player past the tutorial picks Classic and a difficulty in the dialog.
         static void StartClassic(int difficultyButton)
         {
@@ -29,7 +26,7 @@ namespace BubblePop.Tests
             GameHost.RunUntil(() => Menu.ActiveChild is DifficultyDialog);
             var dialog = GameHost.Active;
             GameHost.Do(() => dialog.ButtonSelected(difficultyButton));
-            Settled("gameModel");
+            GameHost.Settle("gameModel");
         }
 
         // Ends the classic game on a two-bubble board without a group, the score so far given.
@@ -135,7 +132,7 @@ namespace BubblePop.Tests
             GameHost.Do(() => AppSettingsManager.AppSettings.Highscore = 99999);
             var dialog = GameOver(0);
             GameHost.Do(() => dialog.OnBackButton());
-            Settled("mainMenu");
+            GameHost.Settle("mainMenu");
             Assert.False(Model.GameInProgress);
             Assert.Contains(Local(), r => r.Score == 7575 && r.Name == "Player");
             // The high score only rises.

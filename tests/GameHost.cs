@@ -124,6 +124,14 @@ namespace BubblePop.Tests
                 Do(() => Game.RunOneFrame());
         }
 
+        /// <summary>
+        /// Runs until the named screen is the current one and no transition is under way.
+        /// </summary>
+        public static void Settle(string screen)
+        {
+            RunUntil(() => Game.TransitionSource == screen && !Game.IsTransitioning);
+        }
+
         public static SaladGameComponent Screen(string name)
         {
             return Get(() => Game[name]);

@@ -39,9 +39,6 @@ namespace BubblePop.Tests
         }
         static GameButtonState State(SaladGameComponent c, int b) => Get(() => (GameButtonState)Call(c, "GetButtonState", b));
 
-        static void Go(string screen) =>
-            RunUntil(() => G.TransitionSource == screen && !G.IsTransitioning);
-
         static void Settle() => RunUntil(() => !UI.checkBoard && (bool)F(UI, "NoAnimationOnBoard")
             && UI.Bubbles.Cast<Bubble>().All(b => b == null || b.IsPlaced));
 
@@ -83,7 +80,7 @@ namespace BubblePop.Tests
                 S.TutorialMode = false; S.UnlockedPack = 5; S.LastSeenPack = 4; S.UnlockedLevel = 100; S.PackId = pack;
                 G["levelScreen"].ButtonSelected(level - 1);
             });
-            Go("gameModel");
+            GameHost.Settle("gameModel");
             Settle();
         }
 
@@ -125,10 +122,10 @@ namespace BubblePop.Tests
             var menu = Screen("mainMenu");
             var packs = (PackScreen)Screen("packScreen");
             Do(() => menu.ButtonSelected(1));
-            Go("packScreen");
+            GameHost.Settle("packScreen");
             Assert.Equal((ClickableNormal, NonClickableGrey), (State(packs, 0), State(packs, 1)));
             Do(() => packs.ButtonSelected(0));
-            Go("gameModel");
+            GameHost.Settle("gameModel");
             Assert.Equal((1, 1, 11), Get(() => (S.PackId, S.LevelId, UI.BoardGrid.Width)));
 
             Do(() =>
@@ -138,18 +135,18 @@ namespace BubblePop.Tests
                 S.PlayerInfo["1x2"] = new PlayerData { StarCounter = 2 };
                 UI.ButtonSelected(0);
             });
-            Go("mainMenu");
+            GameHost.Settle("mainMenu");
             Do(() => menu.ButtonSelected(1));
-            Go("packScreen");
+            GameHost.Settle("packScreen");
             Assert.Equal((ClickableNormal, NonClickableGrey), (State(packs, 1), State(packs, 2)));
             Assert.Equal(5, Get(() => packs.GetStarsForPack(1)));
             Do(() => packs.ButtonSelected(1));
-            Go("levelScreen");
+            GameHost.Settle("levelScreen");
             Assert.Equal(2, Get(() => S.PackId));
             Do(() => G["levelScreen"].OnBackButton());
-            Go("packScreen");
+            GameHost.Settle("packScreen");
             Do(() => packs.OnBackButton());
-            Go("mainMenu");
+            GameHost.Settle("mainMenu");
         }
 
         [Fact]
@@ -163,18 +160,18 @@ namespace BubblePop.Tests
                 S.PlayerInfo["1x2"] = new PlayerData { StarCounter = 2 };
                 G.StartTransition("levelScreen");
             });
-            Go("levelScreen");
+            GameHost.Settle("levelScreen");
             Assert.Equal((ClickableNormal, NonClickableNormal), (State(levels, 2), State(levels, 3)));
             Assert.Equal("levelscreen/twostar", Get(() => levels.DrawMode.Buttons[1].ButtonTex));
             Assert.Equal("levelscreen/disabledlevelbutton", Get(() => levels.DrawMode.Buttons[3].ButtonTex));
             Do(() => levels.ButtonSelected(2));
-            Go("gameModel");
+            GameHost.Settle("gameModel");
             Assert.Equal(FileBoard(1, 3), Board());
             RunFor(0.3); // the game screen draws the level
             Do(() => G.StartTransition("levelScreen"));
-            Go("levelScreen");
+            GameHost.Settle("levelScreen");
             Do(() => levels.ButtonSelected(20));
-            Go("packScreen");
+            GameHost.Settle("packScreen");
         }
 
         [Fact]
@@ -195,9 +192,9 @@ namespace BubblePop.Tests
         {
             Start();
             Do(() => G["mainMenu"].ButtonSelected(1));
-            Go("packScreen");
+            GameHost.Settle("packScreen");
             Do(() => G["packScreen"].ButtonSelected(0));
-            Go("gameModel");
+            GameHost.Settle("gameModel");
             var start = Board();
             Tap(1, 6); Tap(10, 5); // outside the highlighted cells
             Assert.Equal(start, Board());
@@ -259,16 +256,16 @@ namespace BubblePop.Tests
             Tap(0, 5);
             var board = Board();
             Do(() => UI.ButtonSelected(0));
-            Go("mainMenu");
+            GameHost.Settle("mainMenu");
             Assert.Equal(ClickableNormal, State(Screen("mainMenu"), 4));
             for (int run = 0; run < 2; run++)
             {
                 Do(() => G["mainMenu"].ButtonSelected(4));
-                Go("gameModel");
+                GameHost.Settle("gameModel");
                 Assert.Equal(board, Board());
                 Assert.Equal(968, Get(() => UI.Score));
                 Do(() => UI.OnBackButton());
-                Go("mainMenu");
+                GameHost.Settle("mainMenu");
                 // The app is paused and started again: the game comes back from the saved settings.
                 GameHost.Pause();
                 Start(false);
@@ -300,7 +297,7 @@ namespace BubblePop.Tests
             RunUntil(() => dialog.Visible);
             Assert.Equal((2, 21), Get(() => (S.UnlockedPack, S.UnlockedLevel)));
             Do(() => dialog.ButtonSelected(2));
-            Go("packScreen");
+            GameHost.Settle("packScreen");
 
             Start(false); // the progress was saved
             Assert.Equal((3, 2), Get(() => (S.PlayerInfo["1x1"].StarCounter, S.UnlockedPack)));
@@ -314,7 +311,7 @@ namespace BubblePop.Tests
             Tap(0, Get(() => UI.BoardGrid.Height) - 1);
             RunUntil(() => UI.gameOverDialog.Visible);
             Do(() => UI.gameOverDialog.ButtonSelected(2));
-            Go("mainMenu");
+            GameHost.Settle("mainMenu");
             var menu = Screen("mainMenu");
             RunUntil(() => menu.ActiveChild is CongratsDialog);
             RunFor(0.8);

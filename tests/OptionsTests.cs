@@ -22,8 +22,6 @@ namespace BubblePop.Tests
         static GameModelUI Model => (GameModelUI)G["gameModel"];
         static AppSettings App => AppSettingsManager.AppSettings;
 
-        static void Settle(string name) => GameHost.RunUntil(() => G.TransitionSource == name && !G.IsTransitioning);
-
         // Android pauses the game when another activity starts or the player leaves; the game has no other way in.
         static void Exit() => GameHost.Do(() => typeof(BubblePopGame).GetMethod("OnExiting", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(G, new object[] { G, new ExitingEventArgs() }));
 
@@ -40,9 +38,9 @@ namespace BubblePop.Tests
         static void StartLevelGame()
         {
             GameHost.Do(() => Menu.ButtonSelected(MainMenu.LEVELS_BUTTON));
-            Settle("packScreen");
+            GameHost.Settle("packScreen");
             GameHost.Do(() => G["packScreen"].ButtonSelected(0));
-            Settle("gameModel");
+            GameHost.Settle("gameModel");
         }
 
         [Fact]
@@ -52,7 +50,7 @@ namespace BubblePop.Tests
             StartLevelGame();
             Assert.All(BubbleNames(), n => Assert.StartsWith("bubbles/blind/", n));
             GameHost.Do(() => Model.OnBackButton());
-            Settle("mainMenu");
+            GameHost.Settle("mainMenu");
             GameHost.Do(() => Menu.ButtonSelected(MainMenu.OPTIONS_BUTTON));
             var options = GameHost.Active;
             Assert.Equal(MediaState.Playing, GameHost.Get(() => MediaPlayer.State));
@@ -79,7 +77,7 @@ namespace BubblePop.Tests
             // The shapes follow on the next show of the game screen.
             GameHost.Do(() => options.ButtonSelected(0));
             GameHost.Do(() => Menu.ButtonSelected(MainMenu.CONTINUE_BUTTON));
-            Settle("gameModel");
+            GameHost.Settle("gameModel");
             Assert.All(BubbleNames(), n => Assert.DoesNotContain("blind", n));
         }
 
@@ -159,7 +157,7 @@ namespace BubblePop.Tests
             int reviews = Intents(Review);
             GameHost.Do(() => App.UnlockedPack = 5);
             GameHost.Do(() => Menu.ButtonSelected(MainMenu.LEVELS_BUTTON));
-            Settle("packScreen");
+            GameHost.Settle("packScreen");
             GameHost.RunUntil(() => G["packScreen"].ActiveChild != null);
             var pack = (Screens.PackScreen)G["packScreen"];
             Assert.Same(pack.reviewDialog, GameHost.Active);
@@ -210,7 +208,7 @@ namespace BubblePop.Tests
             Exit();
 
             GameHost.Start(false);
-            Settle("gameModel");
+            GameHost.Settle("gameModel");
             Assert.Equal(game, Saved());
             Assert.True(Model.GameInProgress);
             Assert.Equal(2, App.PlayerInfo["1x1"].StarCounter);
@@ -223,7 +221,7 @@ namespace BubblePop.Tests
 
             // Paused away from the game screen, the game comes back behind the menu.
             GameHost.Do(() => Model.OnBackButton());
-            Settle("mainMenu");
+            GameHost.Settle("mainMenu");
             GameHost.Pause();
             GameHost.Start(false);
             Assert.Equal("mainMenu", G.TransitionSource);
@@ -236,7 +234,7 @@ namespace BubblePop.Tests
         {
             GameHost.Start();
             GameHost.Do(() => { App.TutorialMode = false; App.ClassicMode = false; Model.StartGame(); G.StartTransition("gameModel"); });
-            Settle("gameModel");
+            GameHost.Settle("gameModel");
             // One bubble left: no move remains.
             GameHost.Do(() =>
             {
@@ -250,7 +248,7 @@ namespace BubblePop.Tests
             GameHost.Pause();
 
             GameHost.Start(false);
-            Settle("gameModel");
+            GameHost.Settle("gameModel");
             GameHost.RunUntil(() => Model.ActiveChild is GameOverDialog);
             GameHost.RunFor(0.5);
             Assert.Equal(1, App.GamesPlayed);

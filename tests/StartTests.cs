@@ -80,23 +80,23 @@ namespace BubblePop.Tests
             GameHost.Start();
             var menu = (MainMenu)GameHost.Screen("mainMenu");
             GameHost.Do(() => menu.ButtonSelected(1));
-            GameHost.RunUntil(() => GameHost.Game.TransitionSource == "packScreen" && !GameHost.Game.IsTransitioning);
+            GameHost.Settle("packScreen");
 
             // Pack screen -> menu.
             GameHost.Do(() => GameHost.Game["packScreen"].OnBackButton());
-            GameHost.RunUntil(() => GameHost.Game.TransitionSource == "mainMenu" && !GameHost.Game.IsTransitioning);
+            GameHost.Settle("mainMenu");
 
             // Level screen -> pack screen.
             GameHost.Do(() => GameHost.Game.StartTransition("levelScreen"));
-            GameHost.RunUntil(() => GameHost.Game.TransitionSource == "levelScreen" && !GameHost.Game.IsTransitioning);
+            GameHost.Settle("levelScreen");
             GameHost.Do(() => GameHost.Game["levelScreen"].OnBackButton());
-            GameHost.RunUntil(() => GameHost.Game.TransitionSource == "packScreen" && !GameHost.Game.IsTransitioning);
+            GameHost.Settle("packScreen");
 
             // Game -> menu, keeping the game.
             GameHost.Do(() => GameHost.Game["packScreen"].ButtonSelected(0));
-            GameHost.RunUntil(() => GameHost.Game.TransitionSource == "gameModel" && !GameHost.Game.IsTransitioning);
+            GameHost.Settle("gameModel");
             GameHost.Do(() => GameHost.Game["gameModel"].OnBackButton());
-            GameHost.RunUntil(() => GameHost.Game.TransitionSource == "mainMenu" && !GameHost.Game.IsTransitioning);
+            GameHost.Settle("mainMenu");
             Assert.True(GameHost.Get(() => ((GameModelUI)GameHost.Game["gameModel"]).GameInProgress));
 
             // A dialog closes: options from the menu.
