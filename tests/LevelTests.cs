@@ -350,10 +350,10 @@ namespace BubblePop.Tests
         }
 
         [Fact]
-        public void CountScores_TwiceTheSquare_SevenGives96()
+        public void CountScores_TwiceTheSquare()
         {
             Start();
-            Assert.Equal(new[] { 8, 96, 288 }, Get(() => new[] { 2, 7, 12 }.Select(n => (int)Call(UI, "CountScores", n)).ToArray()));
+            Assert.Equal(new[] { 8, 98, 288 }, Get(() => new[] { 2, 7, 12 }.Select(n => (int)Call(UI, "CountScores", n)).ToArray()));
         }
 
         [Fact]

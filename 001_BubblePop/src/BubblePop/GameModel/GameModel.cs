@@ -714,8 +714,7 @@ namespace BubblePop.GameModel
         }
 
         /// <summary>
-        /// The score is 2 * n * n. For example, 3 bubbles give 18 and 10 give 200. A group of 7 is
-        /// fixed at 96.
+        /// The score is 2 * n * n. For example, 3 bubbles give 18 and 10 give 200.
         /// </summary>
         protected int CountScores(int destroyedBubbles)
         {
@@ -735,7 +734,7 @@ namespace BubblePop.GameModel
                 return 2 * 6 * 6;
 
             if (destroyedBubbles == 7)
-                return 96;
+                return 2 * 7 * 7;
 
             if (destroyedBubbles == 8)
                 return 2 * 8 * 8;
