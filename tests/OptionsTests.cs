@@ -245,6 +245,7 @@ namespace BubblePop.Tests
             });
             GameHost.RunUntil(() => Model.ActiveChild is GameOverDialog);
             Assert.Equal(1, App.GamesPlayed);
+            int total = GameHost.Get(() => Model.Score + Model.BonusScore);
             GameHost.Pause();
 
             GameHost.Start(false);
@@ -254,6 +255,7 @@ namespace BubblePop.Tests
             Assert.Equal(1, App.GamesPlayed);
             Assert.True(Model.GameOver);
             Assert.False(Model.GameInProgress);
+            Assert.Equal(total, GameHost.Get(() => Model.Score + Model.BonusScore));
         }
 
         static Dictionary<string, object> Saved0() { var d = new Dictionary<string, object>(); Model.SaveSettings(d); return d; }

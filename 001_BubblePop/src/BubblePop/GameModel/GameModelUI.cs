@@ -1829,9 +1829,11 @@ namespace BubblePop.GameModel
                 InitRandomGame();
             }
 
-            // Applied after the reset above, which would otherwise overwrite both.
+            // Applied after the reset above, which would otherwise overwrite the first two. A
+            // restored game-over skips the block that computes the bonus, so the bonus is stored.
             GameInProgress = (bool) dict["GameInProgress"];
             GameOver = (bool)dict["ShowGameOver"];
+            BonusScore = Convert.ToInt32(dict["BonusScore"]);
             if (GameOver)
             {
                 gameOverTimer = GAME_OVER_TIME;
@@ -1854,6 +1856,7 @@ namespace BubblePop.GameModel
         {
             dict["GameInProgress"] = GameInProgress;
             dict["ShowGameOver"] = GameOver;
+            dict["BonusScore"] = BonusScore;
             dict["IsRandomMode"] = !IsLevelMode;
             dict["GameDifficulty"] = (int) GameDifficulty;
             dict["TutorialStep"] = tutorialStep;
