@@ -5,6 +5,8 @@ using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using BubblePop.GameModel;
+using BubblePop.Utils;
+using BubblePop.Utils.Actions;
 using Microsoft.Xna.Framework;
 using Salad;
 using Xunit;
@@ -106,6 +108,17 @@ namespace BubblePop.Tests
             GameHost.RunFor(1);
             GameHost.Do(() => dialog.OnBackButton());
             GameHost.RunUntil(() => menu.ActiveChild == null);
+        }
+
+        [Fact]
+        public void MenuSparkRotation_EndsAtItsAngle()
+        {
+            // As the menu's logo sparks run it: bound by AddAction, stepped by the sprite's Update.
+            var spark = new Sprite("mainmenu/menustars") { Rotation = 10 };
+            spark.AddAction(new RotateBy(TimeSpan.FromSeconds(2), 90));
+            for (int i = 0; i < 4; i++)
+                spark.Update(TimeSpan.FromSeconds(1));
+            Assert.Equal(100, spark.Rotation, 3);
         }
     }
 }

@@ -128,6 +128,13 @@ namespace Android.Content
         public abstract void OnReceive(Context context, Intent intent);
     }
 
+    /// <summary>
+    /// Thrown by StartActivity on a device where no app handles the intent; never thrown here.
+    /// </summary>
+    public class ActivityNotFoundException : Exception
+    {
+    }
+
     [Flags]
     public enum ActivityFlags
     {

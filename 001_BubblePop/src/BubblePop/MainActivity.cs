@@ -63,7 +63,14 @@ namespace BubblePop
             // NewTask is required because the intent is started from the application context
             // rather than from an activity.
             intent.AddFlags(ActivityFlags.NewTask);
-            Android.App.Application.Context.StartActivity(intent);
+            try
+            {
+                Android.App.Application.Context.StartActivity(intent);
+            }
+            catch (ActivityNotFoundException)
+            {
+                // No installed app handles the store link.
+            }
         }
 
         TextView instructionView;

@@ -316,7 +316,14 @@ namespace BubblePop
                     // NewTask is needed because the intent is started from the application
                     // context, not from an activity.
                     intent.AddFlags(ActivityFlags.NewTask);
-                    Application.Context.StartActivity(intent);
+                    try
+                    {
+                        Application.Context.StartActivity(intent);
+                    }
+                    catch (ActivityNotFoundException)
+                    {
+                        // No installed app handles the store link.
+                    }
 
                     ShowingRateTask = true;
                 }

@@ -239,7 +239,7 @@ namespace Salad
 		{
 			// The cross-fade only starts when a previous image exists and the image actually
 			// changes. The first call sets the image with no fade.
-			if (lastBackgroundImage != null && background != backgroundImage) {
+			if (backgroundImage != null && background != backgroundImage) {
 				backgroundTransitionTime = BaseTransitionTime;
 			}
 			lastBackgroundImage = backgroundImage;

@@ -35,15 +35,12 @@ namespace Salad {
             // so a quarter turn is taken off the line's angle.
             double alpha = Math.Atan2(end.Y - start.Y, end.X - start.X) - MathHelper.PiOver2;
 
-            //Make a vector perp. to line directed upwards.
+            // Make a vector perp. to the line, pointing away from the side the rotated width spans,
+            // for any direction, horizontal lines included.
             float dy = end.Y - start.Y;
             float dx = end.X - start.X;
 
-            // When dy is zero (a horizontal line) this divides by zero and gives an infinite or
-            // NaN slope, so the offset below is not a finite vector.
-            float perpDy = -dx / dy;
-
-            Vector2 offsetFromStart = new Vector2(1, perpDy);
+            Vector2 offsetFromStart = new Vector2(-dy, dx);
             offsetFromStart.Normalize();
             // Shifts the start by half the width across the line so the drawn band is centred on
             // it; for width 4 the shift is 2 pixels.

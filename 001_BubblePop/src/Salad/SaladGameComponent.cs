@@ -677,11 +677,15 @@ namespace Salad
                         }
                         return;
                     }
-                    // Activation does not check the focused button's state, so the focused button
-                    // fires even if it is not clickable.
+                    // Like a touch, activation fires the focused button only while it is clickable.
                     if (game.IsKeyPressed(Keys.Space) || game.IsKeyPressed(Keys.Enter))
                     {
-                        ButtonSelected(curKeyboardButton);
+                        GameButtonState state = GetButtonState(curKeyboardButton);
+                        if (state == GameButtonState.ClickableNormal || state == GameButtonState.ClickableGrey || state == GameButtonState.ClickableHighlighted
+                            || state == GameButtonState.ClickableInvisible)
+                        {
+                            ButtonSelected(curKeyboardButton);
+                        }
                         return;
                     }
                 }

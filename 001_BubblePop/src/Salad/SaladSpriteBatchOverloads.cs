@@ -461,7 +461,7 @@ namespace Salad
                     if (endIdxPrev == -1) { endIdxPrev = text.Length - 1; }
 
                     // Measure width if added
-                    float width1 = font.MeasureString(text.Substring(nextIdx, endIdxPrev - nextIdx)).X * scale;
+                    float width1 = font.MeasureString(text.Substring(nextIdx, endIdxPrev - nextIdx + 1).TrimEnd()).X * scale;
                     // If the line with the next word still fits, keep extending; otherwise emit up
                     // to the previous break. A single word wider than width becomes its own line.
                     if (!(width1 > width))

@@ -96,8 +96,9 @@ namespace Salad
                     {
                         if (isScrolling && loc.Id == scrollTouchId)
                         {
-                            // Positive when the finger moves up, which scrolls content forward.
-                            float scrollAmt = this.scrollLastTouchPos.Y - loc.Position.Y;
+                            // Positive when the finger moves up (left in a horizontal scroller),
+                            // which scrolls content forward.
+                            float scrollAmt = isVerticalScroll ? this.scrollLastTouchPos.Y - loc.Position.Y : this.scrollLastTouchPos.X - loc.Position.X;
                             // Low-pass filter: velocity moves halfway toward this frame's speed,
                             // e.g. 0 to 600/s after a 10-pixel move in 1/60 s, 600 toward 600.
                             this.scrollVel += VELOCITY_FILTER * ((scrollAmt / (float)gameTime.ElapsedGameTime.TotalSeconds) - this.scrollVel);

@@ -409,9 +409,7 @@ namespace BubblePop.GameModel
             if (bubbels.Count >= MinBubbleCount && bubbels.Count >= MaxBubbleCount)
                 return;
 
-            // The check i <= 0 means column 0 never gets a cluster cell. Those cells are filled
-            // later by the random fill.
-            if (i <= 0 || i >= BoardGrid.Width || j < 0 || j >= BoardGrid.Height)
+            if (i < 0 || i >= BoardGrid.Width || j < 0 || j >= BoardGrid.Height)
                 return;
 
             // A cell is added only if it is empty on the board and not already in this cluster.

@@ -753,10 +753,12 @@ namespace BubblePop.GameModel
             {
                 CurrentComboInfoTrail.Position = (CurrentComboInfo.Position + new Vector2(0,CurrentComboInfo.SourceRectangle.Value.Height/2)).ToVector3();
             }
-            // Ctrl+Z is a keyboard shortcut for undo.
+            // Ctrl+Z is a keyboard shortcut for undo, taken only while the undo button is
+            // clickable.
             if (game.IsKeyPressed(Keys.Z))
             {
-                if (game.IsKeyDown(Keys.LeftControl) || game.IsKeyDown(Keys.RightControl))
+                if ((game.IsKeyDown(Keys.LeftControl) || game.IsKeyDown(Keys.RightControl))
+                    && GetButtonState(UNDO_BUTTON) == GameButtonState.ClickableNormal)
                 {
                     ButtonSelected(UNDO_BUTTON);
                 }
@@ -1411,10 +1413,9 @@ namespace BubblePop.GameModel
             deleta =
                 deleta.OrderByDescending(s=>s.Position.Y).ToList();
 
-            // First() throws on an empty list, so the caller must pass at least one bubble still
-            // on the grid; Update only calls this when the collected group has two or more placed
-            // bubbles.
-            float grethest = deleta.First().Position.Y;
+            // The list is empty when a bonus fired by the same tap, such as DeleteColor for the
+            // group's own colour, has already taken every bubble of the group off the grid.
+            float grethest = deleta.Select(s => s.Position.Y).FirstOrDefault();
 
             // startFrom is read with .Value, so every caller must pass a tap position; a null
             // startFrom throws here.
@@ -1449,6 +1450,8 @@ namespace BubblePop.GameModel
                         // replaces the row-based delay computed above whenever startFrom is set.
                         delay = Math.Abs(resultVector.Length());
                     }
+                    // The callback runs later, so it keeps this bubble's delay, not the variable.
+                    float dropDelay = delay;
                     animation.AddAction(new EffectCollection(new Delay(TimeSpan.FromMilliseconds(delay)), new EffectCallMethod(s =>
                     {
                         game.SoundsEngine.PlaySoundEffect("sounds/pop"+RandomHelper.RandomIntNumber(1,4));
@@ -1456,7 +1459,7 @@ namespace BubblePop.GameModel
                         // grid X is set to -1 once the animation is built. Half the delay in
                         // milliseconds is converted to seconds for the drop: 300 ms gives a 0.15 s
                         // wait.
-                        MoveDownBubblesEffect(MoveDownColumn(BoardGrid.GetCoordinatesAt(bubble.Position).X), delay/2/1000);
+                        MoveDownBubblesEffect(MoveDownColumn(BoardGrid.GetCoordinatesAt(bubble.Position).X), dropDelay/2/1000);
                     }),
                         new Animation(shortAnimation?SHORT_RECTANGLES:EXPLOSION_RECTANGLES, 0.04f), new EffectCallMethod(s =>
                         {

@@ -133,9 +133,8 @@ namespace BubblePop.Screens
             {
                 if (AppSettingsManager.AppSettings.TutorialMode)
                 {
-                    // In tutorial mode the pack offset is not multiplied by 20, so unlocking
-                    // differs from OnVisibleChanged and Draw.
-                    if (AppSettingsManager.AppSettings.PackId - 1 + button + 1 <= AppSettingsManager.AppSettings.UnlockedLevel)
+                    // In tutorial mode locked levels are greyed out.
+                    if ((AppSettingsManager.AppSettings.PackId - 1) * BACK_BUTTON + button + 1 <= AppSettingsManager.AppSettings.UnlockedLevel)
                     {
                         return GameButtonState.ClickableNormal;
                     }

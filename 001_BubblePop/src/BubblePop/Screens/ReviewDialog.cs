@@ -131,7 +131,14 @@ namespace BubblePop.Screens
                     // Android throws.
                     intent.AddFlags(ActivityFlags.NewTask);
 
-                    Application.Context.StartActivity(intent);
+                    try
+                    {
+                        Application.Context.StartActivity(intent);
+                    }
+                    catch (ActivityNotFoundException)
+                    {
+                        // No installed app handles the store link; the dialog still closes below.
+                    }
                     
                     MainMenu.ShowingRateTask = true;
                 }

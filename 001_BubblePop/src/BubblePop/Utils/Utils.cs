@@ -22,9 +22,9 @@ namespace BubblePop.Utils
 
         public static void WriteFile(string path, string content)
         {
-            // TitleContainer opens packaged content for reading, so any write through it has to go
-            // through a stream that allows writing.
-            using (Stream stream = TitleContainer.OpenStream(path))
+            // TitleContainer opens packaged content for reading only, so writes go to a file
+            // stream.
+            using (Stream stream = File.Create(path))
             {
                 using (StreamWriter writer = new StreamWriter(stream))
                 {
@@ -60,7 +60,7 @@ namespace BubblePop.Utils
 
         public static void WriteTextToFile(string path, string content)
         {
-            using (Stream stream = TitleContainer.OpenStream(path))
+            using (Stream stream = File.Create(path))
             {
                 using (StreamWriter writer = new StreamWriter(stream))
                 {
@@ -196,13 +196,21 @@ namespace BubblePop.Utils
             if (from == to || step == 1)
                 return to;
 
-            // Rounding can put the dot product just above 1, and Acos then returns NaN.
-            double omega = Math.Acos(Vector2.Dot(from, to));
+            // Rounding can put the dot product just outside [-1, 1], where Acos returns NaN, so it
+            // is clamped.
+            double omega = Math.Acos(MathHelper.Clamp(Vector2.Dot(from, to), -1f, 1f));
 
             if (omega == 0d) { return to; }
 
             // Holds sin(omega), not its inverse; it is the divisor below.
             double invSinOmega = Math.Sin(omega);
+
+            // Opposite directions have no single plane to turn in and sin(pi) is about zero, so
+            // the turn goes through the perpendicular of from.
+            if (invSinOmega < 1e-6)
+            {
+                return (float)Math.Cos(step * omega) * from + (float)Math.Sin(step * omega) * from.Perpendicular();
+            }
 
             return (float)(Math.Sin((1 - step) * omega) / invSinOmega) * from + (float)(Math.Sin(step * omega) / invSinOmega) * to;
         }

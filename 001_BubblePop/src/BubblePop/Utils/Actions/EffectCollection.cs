@@ -22,11 +22,10 @@ namespace BubblePop.Utils.Actions
             foreach (BaseEffect action in this.MyActions)
             {
                 action.InitializeTarget(Owner);
-                // Duration.Add returns a new value that is thrown away, so the child durations are
-                // not changed and the total stays zero.
+                // The total is the sum of the timed children's durations.
                 if (action is EffectStep)
                 {
-                    ((EffectStep)action).Duration.Add(duration);
+                    duration = duration.Add(((EffectStep)action).Duration);
                 }
             }
             this.Duration = duration;

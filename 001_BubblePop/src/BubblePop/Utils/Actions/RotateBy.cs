@@ -22,12 +22,10 @@ namespace BubblePop.Utils.Actions
 
         public override void Update(TimeSpan gameTime)
         {
-            if (!base.IsEnd)
-            {
-                // Rotating 90 from 300 gives 30 at the end.
-                base.Owner.Rotation = (float)((this.MyStartAngle + (this.MyAngle * gameTime.TotalSeconds)) % 360.0);
-                base.Update(gameTime);
-            }
+            // Step already skips an ended effect, and its last call, with progress 1, comes after
+            // elapsed has reached the duration. Rotating 90 from 300 gives 30 at the end.
+            base.Owner.Rotation = (float)((this.MyStartAngle + (this.MyAngle * gameTime.TotalSeconds)) % 360.0);
+            base.Update(gameTime);
         }
     }
 }
