@@ -69,7 +69,8 @@ namespace WombatLib
             {
                 if (!this.view.showingWombat)
                 {
-                    view.showWombat();
+                    // A failed image download clears the flag, so a later failure tries again.
+                    view.showWombat().ContinueWith(t => view.showingWombat = false, TaskContinuationOptions.OnlyOnFaulted);
                 }
             }
         }
@@ -95,6 +96,8 @@ namespace WombatLib
 
 
         private ScreenReciever screenRec;
+        // Held so the one-shot cross-fade timer is not collected before it fires.
+        private System.Threading.Timer fadeTimer;
 
         public WombatAdView(Activity parentActivity)
             : base(parentActivity)
@@ -127,6 +130,8 @@ namespace WombatLib
             base.OnWindowVisibilityChanged(visibility);
             if (visibility == ViewStates.Visible)
             {
+                // Invisible and Gone unregister the screen receiver, so it is registered again.
+                this.RegisterScreenStateBroadcastReceiver();
                 this.StartAdRequests();
             }
             else if (visibility == ViewStates.Gone)
@@ -223,8 +228,8 @@ namespace WombatLib
             {   
                 HttpWebRequest clickRequest = WebRequest.Create(adData.ClickUrl) as HttpWebRequest;
                 // Fires the click report without awaiting it, so the store opens without waiting
-                // for the reply.
-                clickRequest.GetResponseAsync();
+                // for the reply, which is disposed when it arrives.
+                clickRequest.GetResponseAsync().ContinueWith(t => t.Result.Dispose(), TaskContinuationOptions.OnlyOnRanToCompletion);
 
              
                 Intent marketIntent = new Intent(Intent.ActionView,Android.Net.Uri.Parse("market://details?id=" + adData.MarketId));
@@ -232,7 +237,14 @@ namespace WombatLib
                 // rather than an activity.
                 marketIntent.AddFlags(Android.Content.ActivityFlags.NewTask);
                 
-                Android.App.Application.Context.StartActivity(marketIntent);
+                try
+                {
+                    Android.App.Application.Context.StartActivity(marketIntent);
+                }
+                catch (ActivityNotFoundException)
+                {
+                    // No installed app handles the store link.
+                }
  
             }
             return base.OnTouchEvent(e);
@@ -254,7 +266,7 @@ namespace WombatLib
             }
             else if (data.ResponseType == ResponseType.StandardWPBanner)
             {
-                this.showWombat();
+                this.showWombat().ContinueWith(t => showingWombat = false, TaskContinuationOptions.OnlyOnFaulted);
                  
             }
             else if (data.ResponseType == ResponseType.FallbackToStandardWPBanner)
@@ -277,6 +289,11 @@ namespace WombatLib
 
                     ((Activity)Context).RunOnUiThread(() =>
                     {
+                        // Gone may have destroyed and nulled the view before this runs.
+                        if (amazonAdView == null)
+                        {
+                            return;
+                        }
                         if (amazonAdView.Visibility != ViewStates.Visible)
                         {
                             amazonAdView.Visibility =  ViewStates.Visible;
@@ -297,7 +314,11 @@ namespace WombatLib
                         RelativeLayout.LayoutParams layoutParams = new RelativeLayout.LayoutParams(LayoutParams.MatchParent, LayoutParams.MatchParent);
                         ((Activity)Context).RunOnUiThread(() =>
                         {
-                            
+                            // Gone may have nulled the view before this runs.
+                            if (amazonAdView == null)
+                            {
+                                return;
+                            }
                             this.AddView(amazonAdView, layoutParams);
                             amazonAdView.LoadAd();
                         });
@@ -315,7 +336,10 @@ namespace WombatLib
             {
                 ((Activity)Context).RunOnUiThread(() =>
                 {
-                    amazonAdView.Visibility = ViewStates.Gone;
+                    if (amazonAdView != null)
+                    {
+                        amazonAdView.Visibility = ViewStates.Gone;
+                    }
                 });
             }
         }
@@ -372,7 +396,11 @@ namespace WombatLib
                             wombatImageView.SetImageDrawable(anim);
                             // One-shot: waits 15 seconds, then fades to the bottom half over 1
                             // second; period -1 means it never repeats.
-                            new System.Threading.Timer((a) =>
+                            if (fadeTimer != null)
+                            {
+                                fadeTimer.Dispose();
+                            }
+                            fadeTimer = new System.Threading.Timer((a) =>
                             {
                                 ((Activity)Context).RunOnUiThread(() =>
                                 {
@@ -449,8 +477,8 @@ namespace WombatLib
 
         private void CheckInit()
         {
-            // An unset key is null, not "", so it passes this check and Initialize gets null.
-            if (!DidInit && WombatAppKey != "")
+            // An unset key is null or "", and waits for a later attach.
+            if (!DidInit && !String.IsNullOrEmpty(WombatAppKey))
             {
                 DidInit = true;
                 Wombat.WombatLib.Initialize(WombatAppKey, null);
