@@ -69,8 +69,7 @@ namespace WombatLib
             {
                 if (!this.view.showingWombat)
                 {
-                    // A failed image download clears the flag, so a later failure tries again.
-                    view.showWombat().ContinueWith(t => view.showingWombat = false, TaskContinuationOptions.OnlyOnFaulted);
+                    view.showWombat();
                 }
             }
         }
@@ -266,7 +265,7 @@ namespace WombatLib
             }
             else if (data.ResponseType == ResponseType.StandardWPBanner)
             {
-                this.showWombat().ContinueWith(t => showingWombat = false, TaskContinuationOptions.OnlyOnFaulted);
+                this.showWombat();
                  
             }
             else if (data.ResponseType == ResponseType.FallbackToStandardWPBanner)
@@ -351,67 +350,76 @@ namespace WombatLib
             if (adData != null && (adData.ResponseType == ResponseType.StandardWPBanner || adData.ResponseType == ResponseType.FallbackToStandardWPBanner))
             {
                 showingWombat = true;
-                WebRequest request = WebRequest.Create(adData.ImageUrl);
-                using (WebResponse response = await request.GetResponseAsync())
+                try
                 {
-                    using (Stream stream = response.GetResponseStream())
+                    WebRequest request = WebRequest.Create(adData.ImageUrl);
+                    using (WebResponse response = await request.GetResponseAsync())
                     {
-                        Bitmap img = await BitmapFactory.DecodeStreamAsync(stream);
-
-                        
-
-                        // Splits the image into top and bottom halves; for a 300x500 image each
-                        // half is 300x250, and an odd height drops the last row.
-                        Bitmap img1 = Bitmap.CreateBitmap(img.Width, img.Height / 2, img.GetConfig());
-                        Canvas canvas1 = new Canvas(img1);
-                        canvas1.DrawBitmap(img, new Rect(0, 0, img.Width, img.Height / 2), new Rect(0, 0, img.Width, img.Height / 2), null);
-
-                        Bitmap img2 = Bitmap.CreateBitmap(img.Width, img.Height / 2, img.GetConfig());
-                        Canvas canvas2 = new Canvas(img2);
-                        canvas2.DrawBitmap(img, new Rect(0, img.Height / 2, img.Width, img.Height), new Rect(0, 0, img.Width, img.Height / 2), null);
-
-                        // The two halves are the start and end layers of the cross-fade, so the
-                        // drawable shows the top half first.
-                        var anim = new TransitionDrawable(new Drawable[]{new BitmapDrawable(img1),new BitmapDrawable(img2)});
-                        
-
-                        ((Activity)Context).RunOnUiThread(() =>
+                        using (Stream stream = response.GetResponseStream())
                         {
-                            if (wombatImageView == null)
+                            Bitmap img = await BitmapFactory.DecodeStreamAsync(stream);
+
+                        
+
+                            // Splits the image into top and bottom halves; for a 300x500 image each
+                            // half is 300x250, and an odd height drops the last row.
+                            Bitmap img1 = Bitmap.CreateBitmap(img.Width, img.Height / 2, img.GetConfig());
+                            Canvas canvas1 = new Canvas(img1);
+                            canvas1.DrawBitmap(img, new Rect(0, 0, img.Width, img.Height / 2), new Rect(0, 0, img.Width, img.Height / 2), null);
+
+                            Bitmap img2 = Bitmap.CreateBitmap(img.Width, img.Height / 2, img.GetConfig());
+                            Canvas canvas2 = new Canvas(img2);
+                            canvas2.DrawBitmap(img, new Rect(0, img.Height / 2, img.Width, img.Height), new Rect(0, 0, img.Width, img.Height / 2), null);
+
+                            // The two halves are the start and end layers of the cross-fade, so the
+                            // drawable shows the top half first.
+                            var anim = new TransitionDrawable(new Drawable[]{new BitmapDrawable(img1),new BitmapDrawable(img2)});
+                        
+
+                            ((Activity)Context).RunOnUiThread(() =>
                             {
-                                wombatImageView = new ImageView(parentActivity);
-
-                                RelativeLayout.LayoutParams layoutParams = new RelativeLayout.LayoutParams(LayoutParams.MatchParent, LayoutParams.MatchParent);
-                                this.AddView(wombatImageView, layoutParams);
-
-                            }
-
-
-                            wombatImageView.Visibility = ViewStates.Visible;
-
-                            if (amazonAdView != null)
-                            {
-                                amazonAdView.Visibility = ViewStates.Gone;
-                            }
-                            wombatImageView.SetImageDrawable(anim);
-                            // One-shot: waits 15 seconds, then fades to the bottom half over 1
-                            // second; period -1 means it never repeats.
-                            if (fadeTimer != null)
-                            {
-                                fadeTimer.Dispose();
-                            }
-                            fadeTimer = new System.Threading.Timer((a) =>
-                            {
-                                ((Activity)Context).RunOnUiThread(() =>
+                                if (wombatImageView == null)
                                 {
-                                    anim.StartTransition(1000);
-                                });
-                            }, null, 15000, -1);
+                                    wombatImageView = new ImageView(parentActivity);
 
-                        });
+                                    RelativeLayout.LayoutParams layoutParams = new RelativeLayout.LayoutParams(LayoutParams.MatchParent, LayoutParams.MatchParent);
+                                    this.AddView(wombatImageView, layoutParams);
+
+                                }
+
+
+                                wombatImageView.Visibility = ViewStates.Visible;
+
+                                if (amazonAdView != null)
+                                {
+                                    amazonAdView.Visibility = ViewStates.Gone;
+                                }
+                                wombatImageView.SetImageDrawable(anim);
+                                // One-shot: waits 15 seconds, then fades to the bottom half over 1
+                                // second; period -1 means it never repeats.
+                                if (fadeTimer != null)
+                                {
+                                    fadeTimer.Dispose();
+                                }
+                                fadeTimer = new System.Threading.Timer((a) =>
+                                {
+                                    ((Activity)Context).RunOnUiThread(() =>
+                                    {
+                                        anim.StartTransition(1000);
+                                    });
+                                }, null, 15000, -1);
+
+                            });
                             
                         
+                        }
                     }
+                }
+                catch (Exception)
+                {
+                    // A failed download or decode clears the flag, so the listener tries again on
+                    // the next network failure.
+                    showingWombat = false;
                 }
             }
         }
