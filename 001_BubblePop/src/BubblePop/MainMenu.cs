@@ -228,7 +228,7 @@ namespace BubblePop
             var frameLayout = new global::Android.Widget.RelativeLayout.LayoutParams((int)(210f * scale + 0.5f), (int)(280f * scale + 0.5f));
             frameLayout.AddRule(global::Android.Widget.LayoutRules.AlignParentTop);
             frameLayout.AddRule(global::Android.Widget.LayoutRules.AlignParentLeft);
-            ((global::Android.Views.ViewGroup.MarginLayoutParams)frameLayout).SetMargins(40, 0, 0, 0);
+            frameLayout.SetMargins(40, 0, 0, 0);
             cornerAdView.WombatAdType = Wombat.WombatAdType.Win8LargeFlag210x280;
             cornerAdView.WombatAppKey = "YOUR_WOMBAT_APP_KEY";
             MainActivity.Instance.RootLayout.AddView(cornerAdView, frameLayout);

@@ -317,13 +317,13 @@ namespace Salad
                 // height, scale by height and centre horizontally. Example: window 1280x720, base
                 // 800x480: 1280/800*480 = 768 > 720, so the scale is 1.5 and the leftover
                 // 1280-1200 = 80 gives Translate.X = 40.
-                if (((float)width / (float)mode.BaseWidth) * mode.BaseHeight > height) {
-                    mode.Scale.X = mode.Scale.Y = (float)height / (float)mode.BaseHeight;
+                if (((float)width / mode.BaseWidth) * mode.BaseHeight > height) {
+                    mode.Scale.X = mode.Scale.Y = (float)height / mode.BaseHeight;
                     var leftoverx = width - mode.Scale.X * mode.BaseWidth;
                     mode.Translate.X = leftoverx / 2f;
                     mode.Translate.Y = 0;
                 } else {
-                    mode.Scale.X = mode.Scale.Y = (float)width / (float)mode.BaseWidth;
+                    mode.Scale.X = mode.Scale.Y = (float)width / mode.BaseWidth;
                     var leftovery = height - mode.Scale.Y * mode.BaseHeight;
                     mode.Translate.Y = leftovery / 2f;
                     mode.Translate.X = 0;
@@ -655,7 +655,7 @@ namespace Salad
                     {
                         // Children are drawn with their own DrawMode only, not the parent's
                         // transition slide.
-                        var component = (SaladGameComponent)(object)drawableGameComponent;
+                        var component = (SaladGameComponent)drawableGameComponent;
                         while (component.ActiveChild != null)
                         {
                             component = component.ActiveChild;

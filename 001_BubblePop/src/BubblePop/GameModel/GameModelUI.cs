@@ -423,7 +423,7 @@ namespace BubblePop.GameModel
                         // settled, so a new group cannot be gathered from a half-updated grid.
                         if (NoAnimationOnBoard &&
                             firstBubble != null &&
-                            Bubbles.Cast<Bubble>().ToList().Where(s => s != null).All(s => s.IsPlaced))
+                            Bubbles.Cast<Bubble>().Where(s => s != null).All(s => s.IsPlaced))
                         {
                             // The step counter moves on for any accepted tap, even a single bubble
                             // that pops nothing. On level 2 tutorial mode ends after the fourth
@@ -592,7 +592,7 @@ namespace BubblePop.GameModel
             }
             // Gravity and game-over checks wait until no bubble is still moving, because MoveDown
             // and MoveLeft work on settled grid positions.
-            bool allPlaced = Bubbles.Cast<Bubble>().ToList().Where(s => s != null).All(s => s.IsPlaced);
+            bool allPlaced = Bubbles.Cast<Bubble>().Where(s => s != null).All(s => s.IsPlaced);
             if (checkBoard && NoAnimationOnBoard)
             {
                 if (allPlaced)
@@ -621,7 +621,7 @@ namespace BubblePop.GameModel
 
                     AppSettingsManager.AppSettings.GamesPlayed++;
 
-                    int bubblesLeft = Bubbles.Cast<Bubble>().ToList().Count(s => s != null);
+                    int bubblesLeft = Bubbles.Cast<Bubble>().Count(s => s != null);
                     // The end bonus halves for every five bubbles left. For example, 0 left gives
                     // 10000, 5 gives 5000, and 7 gives 10000/2^1.4, about 3789, then rounded down
                     // to a multiple of 5 as 3785.
@@ -1314,10 +1314,6 @@ namespace BubblePop.GameModel
 
             foreach (var bubble in deleta)
             {
-                ActionsCallMethodDelegate parameterA = null;
-                ActionsCallMethodDelegate parameterB = null;
-                ActionsCallMethodDelegate parameterC = null;
-
                 // Bubbles are sorted bottom to top, and each time the row rises the base delay
                 // grows by 0.15, which is scaled by 2.5 into milliseconds below.
                 if (grethest > bubble.Position.Y)
@@ -1332,11 +1328,7 @@ namespace BubblePop.GameModel
                     Sprite animation = new Sprite("gamemodel/explossion");
                     if (startFrom != null)
                     {
-                        Vector2 bubblePosition = bubble.Position;
-                        Vector2? fromPosition = startFrom;
-                        Vector2? resultPosition = bubblePosition - fromPosition;
-                        Vector2 resultVector = resultPosition.Value;
-                        delay = Math.Abs(resultVector.Length());
+                        delay = Math.Abs((bubble.Position - startFrom.Value).Length());
                     }
                     animation.AddAction(new EffectCollection(new Delay(TimeSpan.FromMilliseconds(delay*2.5f)), 
                         new Animation(EXPLOSION_RECTANGLES, 0.04f), new EffectCallMethod(s =>
@@ -1349,22 +1341,22 @@ namespace BubblePop.GameModel
                     animations.Add(animation);
 
                     var fade = new EffectCollection(new Delay(TimeSpan.FromMilliseconds(delay * 2.5f)), new FadeOut(TimeSpan.FromSeconds(0.2f)),
-                        new EffectCallMethod(parameterC ?? (parameterC = s =>
+                        new EffectCallMethod(s =>
                     {
                         // The fade ends by removing this bubble from bubblesToRemove; IndexOf
                         // returns -1 and RemoveAt throws if the bubble was already removed.
                         bubblesToRemove.RemoveAt(bubblesToRemove.IndexOf(bubble));
-                    })));
+                    }));
                     bubble.AddAction(fade);
                 }
                 else if (bubbleBonus == BubbleBonus.DeleteColor)
                 {
                     // Effect
                     var fade = new EffectCollection(new EffectSpawn(new ScaleTo(TimeSpan.FromSeconds(0.2f), bubble.Scale + new Vector2(0.3f)), new Blink(TimeSpan.FromSeconds(0.5f),5)), new FadeOut(TimeSpan.FromSeconds(0.2f)),
-                        new EffectCallMethod(parameterA ?? (parameterA = s =>
+                        new EffectCallMethod(s =>
                     {
                         bubblesToRemove.RemoveAt(bubblesToRemove.IndexOf(bubble));
-                    })));
+                    }));
                     bubble.AddAction(fade);
                 }
                 else if (bubbleBonus == BubbleBonus.DeleteRadius || bubbleBonus == BubbleBonus.DeleteRow ||
@@ -1372,10 +1364,10 @@ namespace BubblePop.GameModel
                 {
                     // Effect
                     var fade = new EffectCollection(new EffectSpawn(new ScaleTo(TimeSpan.FromSeconds(0.2f), bubble.Scale + new Vector2(0.3f)), new Blink(TimeSpan.FromSeconds(0.5f), 5)), new FadeOut(TimeSpan.FromSeconds(0.2f)),
-                        new EffectCallMethod(parameterB ?? (parameterB = s =>
+                        new EffectCallMethod(s =>
                         {
                             bubblesToRemove.RemoveAt(bubblesToRemove.IndexOf(bubble));
-                        })));
+                        }));
                     bubble.AddAction(fade);
                 }
 
@@ -1440,15 +1432,11 @@ namespace BubblePop.GameModel
                     Sprite animation = new Sprite("gamemodel/explossion");
                     if (startFrom != null)
                     {
-                        Vector2 bubblePosition = bubble.Position;
-                        Vector2? fromPosition = startFrom;
-                        Vector2? resultPosition = bubblePosition - fromPosition;
-                        Vector2 resultVector = resultPosition.Value;
                         // The delay becomes the screen distance in pixels from the tap to this
                         // bubble and is used as milliseconds, so pops ripple outward from the tap.
                         // For example, a bubble 300 pixels away pops 300 ms after the tap. This
                         // replaces the row-based delay computed above whenever startFrom is set.
-                        delay = Math.Abs(resultVector.Length());
+                        delay = Math.Abs((bubble.Position - startFrom.Value).Length());
                     }
                     // The callback runs later, so it keeps this bubble's delay, not the variable.
                     float dropDelay = delay;

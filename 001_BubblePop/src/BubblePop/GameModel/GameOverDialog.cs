@@ -440,7 +440,7 @@ namespace BubblePop.GameModel
                     }
                 }
 
-                progressScore = Convert.ToInt32(firstScoreProgress) + Convert.ToInt32(secondScoreProgress);
+                progressScore = firstScoreProgress + secondScoreProgress;
             }
 
             //process classic

@@ -106,8 +106,8 @@ namespace BubblePop.Screens
                 Texture2D tex = AssetHelper.GetTexture("snaptile");
                 // Tile is scaled to the snapped width and centred vertically, keeping its aspect
                 // ratio.
-                float scale = (float)DrawMode.BaseWidth / (float)tex.Width;
-                int height = (int)(scale * (float)tex.Height + 0.5f);
+                float scale = (float)DrawMode.BaseWidth / tex.Width;
+                int height = (int)(scale * tex.Height + 0.5f);
 
                 batch.Draw(tex, new Rectangle(0, (DrawMode.BaseHeight - height) / 2, DrawMode.BaseWidth, height), Color.White);
             }

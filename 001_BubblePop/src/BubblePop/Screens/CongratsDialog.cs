@@ -89,10 +89,10 @@ namespace BubblePop.Screens
                 GraphicsDevice.Clear(new Color(25, 54, 59));
 
                 Texture2D tex = AssetHelper.GetTexture("snaptile");
-                float scale = (float)DrawMode.BaseWidth / (float)tex.Width;
+                float scale = (float)DrawMode.BaseWidth / tex.Width;
                 // Rounded height of the tile scaled to the snapped width, used to centre it
                 // vertically.
-                int height = (int)(scale * (float)tex.Height + 0.5f);
+                int height = (int)(scale * tex.Height + 0.5f);
 
                 batch.Draw(tex, new Rectangle(0, (DrawMode.BaseHeight - height) / 2, DrawMode.BaseWidth, height), Color.White);
             }

@@ -129,8 +129,8 @@ namespace BubblePop.Screens
                 GraphicsDevice.Clear(new Color(25, 54, 59));
 
                 Texture2D tex = AssetHelper.GetTexture("snaptile");
-                float scale = (float)DrawMode.BaseWidth / (float)tex.Width;
-                int height = (int)(scale * (float)tex.Height + 0.5f);
+                float scale = (float)DrawMode.BaseWidth / tex.Width;
+                int height = (int)(scale * tex.Height + 0.5f);
                 
                 batch.Draw(tex, new Rectangle(0, (DrawMode.BaseHeight - height) / 2, DrawMode.BaseWidth, height), Color.White);
             }

@@ -381,7 +381,7 @@ namespace BubblePop.Screens
                 Texture2D backgroundTex = AssetHelper.GetTexture("snaptile");
                 // The tile is scaled to the full snap width and centered vertically, keeping its
                 // aspect ratio. Rounding is done by adding 0.5 before truncating.
-                float scale = (float)DrawMode.BaseWidth / (float)backgroundTex.Width;
+                float scale = (float)DrawMode.BaseWidth / backgroundTex.Width;
                 int height = (int)((scale * backgroundTex.Height) + 0.5f);
                 batch.Draw(backgroundTex, new Rectangle(0, (DrawMode.BaseHeight - height) / 2, DrawMode.BaseWidth, height), Color.White);
 
@@ -643,8 +643,7 @@ namespace BubblePop.Screens
                     Vector2.CatmullRom(ref val1, ref val2, ref val3, ref val4, u, out  result);
                     path.Add(result);
                     Vector2 vel = Vector2.CatmullRom(val1, val2, val3, val4, u);
-                    float num = (float)Math.Sqrt((double)(vel.X * vel.X + vel.Y * vel.Y));
-                    u += step / num;
+                    u += step / vel.Length();
                 }
             }
 

@@ -97,8 +97,7 @@ namespace BubblePop.Utils
 
         public static string JsonSerializer<T>(T t)
         {
-            string result = JsonConvert.SerializeObject(t);
-            return result;
+            return JsonConvert.SerializeObject(t);
         }
 
         /// <summary>
@@ -106,11 +105,10 @@ namespace BubblePop.Utils
         /// </summary>
         public static T JsonDeserializer<T>(string content) 
         {
-            T t2 = JsonConvert.DeserializeObject<T>(content, new Newtonsoft.Json.JsonConverter[]
+            return JsonConvert.DeserializeObject<T>(content, new Newtonsoft.Json.JsonConverter[]
 				{
 					new Newtonsoft.Json.Converters.KeyValuePairConverter()
 				});
-            return t2;
         }
     }
     public static class VectorExtensions
