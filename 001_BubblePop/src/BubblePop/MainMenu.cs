@@ -442,10 +442,10 @@ namespace BubblePop
                         // Pick the ShineFrame cell in the 4x4 sheet, row-major. For example, frame
                         // 6 is column 2, row 1. The cell is aligned to the top-left of the button
                         // texture.
-                        int x = ShineFrame % 4;
-                        int y = ShineFrame / 4;
-                        int w = tex.Width / 4;
-                        int h = tex.Height / 4;
+                        int x = ShineFrame % SHINE_DIM;
+                        int y = ShineFrame / SHINE_DIM;
+                        int w = tex.Width / SHINE_DIM;
+                        int h = tex.Height / SHINE_DIM;
                         batch.Draw(tex, DrawMode.Buttons[buttonToShine].Center - new Vector2(buttonTex.Width, buttonTex.Height) / 2,
                             new Rectangle(x * w, y * h, w, h), Color.White);
                     }

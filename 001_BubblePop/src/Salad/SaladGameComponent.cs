@@ -170,10 +170,11 @@ namespace Salad
                 return;
             }
 
-            // Group -1 means "no group". Those captions are drawn one at a time in the loop below.
+            // DEFAULT_GROUP means "no group". Those captions are drawn one at a time in the loop
+            // below.
             foreach (int key in DrawMode.ButtonGroupMapping.Keys)
             {
-                if (key == -1)
+                if (key == GameButton.DEFAULT_GROUP)
                 {
                     continue;
                 }
@@ -238,7 +239,7 @@ namespace Salad
             for (int i = 0; i < DrawMode.Buttons.Length; i++)
             {
                 GameButton b = DrawMode.Buttons[i];
-                if (b.GroupID == -1)
+                if (b.GroupID == GameButton.DEFAULT_GROUP)
                 {
                     Texture2D tex = AssetHelper.GetTexture(b.ButtonTex);
 

@@ -333,7 +333,7 @@ namespace Salad
                 if (instance == null) { return; }
 
                 // Mute it
-                instance.Volume = 0;
+                instance.Volume = MUTE;
 
             }
 

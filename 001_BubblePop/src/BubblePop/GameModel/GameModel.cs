@@ -214,7 +214,7 @@ namespace BubblePop.GameModel
 
         protected LevelData LoadLevelFromFile()
         {
-            string path = "Content\\levels\\";
+            string path = Utils.Utils.LevelsPath;
             // Level files are named after the pack and level, for example Content\levels\2x5.json.
             return Utils.Utils.JsonDeserializer<LevelData>(Utils.Utils.ReadTextFromFile(string.Format(path + "{0}x{1}.json", AppSettingsManager.AppSettings.PackId, AppSettingsManager.AppSettings.LevelId)));
         }

@@ -502,14 +502,14 @@ namespace BubblePop.GameModel
 
                             }
 
-                            if (collector.Count >= 2)
+                            if (collector.Count >= MINIMAL_BUBBLE_TO_DESTORY)
                             {
                                 // Combo banners are skipped on the tutorial levels 1 and 2 in
                                 // level mode. The threshold is 10 outside level mode, or the
                                 // pack's bound inside it.
                                 if (CurrentLevelId > 2 || !IsLevelMode)
                                 {
-                                    int boundNumber = 10;
+                                    int boundNumber = MINIMAL_BUBBLE_TO_COMBO;
                                     if (IsLevelMode)
                                     {
                                         boundNumber = GetComboPackBound();
@@ -1526,16 +1526,16 @@ namespace BubblePop.GameModel
         private void SaveLevelProgress()
         {
             // Next pack level or pack
-            if (AppSettingsManager.AppSettings.LevelId + 1 > 20 &&
+            if (AppSettingsManager.AppSettings.LevelId + 1 > LEVELS_PER_PACK &&
                 AppSettingsManager.AppSettings.PackId + 1 > AppSettingsManager.AppSettings.UnlockedPack)
             {
                 AppSettingsManager.AppSettings.UnlockedPack = AppSettingsManager.AppSettings.PackId + 1;
             }
 
-            if ((AppSettingsManager.AppSettings.PackId - 1)*20 + AppSettingsManager.AppSettings.LevelId + 1 > 
+            if ((AppSettingsManager.AppSettings.PackId - 1)*LEVELS_PER_PACK + AppSettingsManager.AppSettings.LevelId + 1 > 
                 AppSettingsManager.AppSettings.UnlockedLevel)
             {
-                AppSettingsManager.AppSettings.UnlockedLevel = (AppSettingsManager.AppSettings.PackId - 1)*20 +
+                AppSettingsManager.AppSettings.UnlockedLevel = (AppSettingsManager.AppSettings.PackId - 1)*LEVELS_PER_PACK +
                                                                AppSettingsManager.AppSettings.LevelId + 1;
             }
             AppSettingsManager.SaveSettings();
@@ -1609,7 +1609,7 @@ namespace BubblePop.GameModel
                     {
                         List<Bubble> collector = new List<Bubble>();
                         GetBubleToDestroy(collector, Bubbles[i, j], Bubbles[i, j].Type);
-                        if (collector.Count >= 2)
+                        if (collector.Count >= MINIMAL_BUBBLE_TO_DESTORY)
                         {
                             return false;
                         }
@@ -1688,8 +1688,8 @@ namespace BubblePop.GameModel
         /// </summary>
         private void RefreshBubblesScale(int width, int height)
         {
-            float aspectWidth = 1125f / width;
-            float aspectHeight = 845f / height;
+            float aspectWidth = (float)BOARD_RENDER_WIDTH / width;
+            float aspectHeight = (float)BOARD_RENDER_HEIGHT / height;
 
             float resultSize = aspectWidth;
             if (aspectHeight < resultSize)

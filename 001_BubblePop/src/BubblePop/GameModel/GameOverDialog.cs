@@ -251,9 +251,9 @@ namespace BubblePop.GameModel
                     // Levels go up to 20 per pack and packs up to 5. After level 20 the player is
                     // sent to the pack screen. After the last pack the main menu shows the
                     // congratulations.
-                    if (AppSettingsManager.AppSettings.PackId <= 5)
+                    if (AppSettingsManager.AppSettings.PackId <= GameModel.LEVEL_PACKS)
                     {
-                        if (AppSettingsManager.AppSettings.LevelId + 1 <= 20)
+                        if (AppSettingsManager.AppSettings.LevelId + 1 <= GameModel.LEVELS_PER_PACK)
                         {
                             AppSettingsManager.AppSettings.LevelId++;
                             ChildPopOut();
@@ -261,7 +261,7 @@ namespace BubblePop.GameModel
                         }
                         else
                         {
-                            if (AppSettingsManager.AppSettings.PackId + 1 <= 5)
+                            if (AppSettingsManager.AppSettings.PackId + 1 <= GameModel.LEVEL_PACKS)
                             {
                                 game.SoundsEngine.PlaySong("sounds/menusong");
                                 game.StartTransition("packScreen");

@@ -67,10 +67,9 @@ namespace BubblePop.Screens
 
         	if (button == CLASSIC_BUTTON)
             {
-            	// Dialog closes first so the menu handles the press as the active screen; 3 is the
-            	// menu's own button index.
+            	// Dialog closes first so the menu handles the press as the active screen.
             	ChildPopOut();
-                Menu.ButtonSelected(3);
+                Menu.ButtonSelected(MainMenu.CLASSIC_BUTTON);
             }
             
         }

@@ -116,8 +116,8 @@ namespace BubblePop.Screens
 
         internal override void OnBackButton()
         {
-            // The hardware back button acts like the on-screen back button, BACK_BUTTON.
-            ButtonSelected(0);
+            // The hardware back button acts like the on-screen back button.
+            ButtonSelected(BACK_BUTTON);
         }
 
         protected override GameButtonState GetButtonState(int button)

@@ -77,11 +77,11 @@ namespace BubblePop.Screens
             InitializeDrawMode(mainDraw, new GameButton(new Vector2(-194, 691), "packscreen/asteroid"), new GameButton(new Vector2(314, 277), "packscreen/star"), new GameButton(new Vector2(770, 690), "packscreen/planet"), new GameButton(new Vector2(1224, 277), "packscreen/comet"), new GameButton(new Vector2(1640, 690), "packscreen/nowa"), new GameButton(new Vector2(120, 80), "backbutton", "pressedbackbutton"));
             InitializeDrawMode(snapDraw, null);
 
-            mainDraw.Buttons[0].PressedButtonTex = "packscreen/asteroidpressed";
-            mainDraw.Buttons[1].PressedButtonTex = "packscreen/starpressed";
-            mainDraw.Buttons[2].PressedButtonTex = "packscreen/planetpressed";
-            mainDraw.Buttons[3].PressedButtonTex = "packscreen/cometpressed";
-            mainDraw.Buttons[4].PressedButtonTex = "packscreen/nowapressed";
+            mainDraw.Buttons[ASTEROID_BUTTON].PressedButtonTex = "packscreen/asteroidpressed";
+            mainDraw.Buttons[STAR_BUTTON].PressedButtonTex = "packscreen/starpressed";
+            mainDraw.Buttons[PLANET_BUTTON].PressedButtonTex = "packscreen/planetpressed";
+            mainDraw.Buttons[COMET_BUTTON].PressedButtonTex = "packscreen/cometpressed";
+            mainDraw.Buttons[NOVA_BUTTON].PressedButtonTex = "packscreen/nowapressed";
 
             PathOne = CreatePath(10,
                                  new Vector2(400, 960),
@@ -222,7 +222,7 @@ namespace BubblePop.Screens
             {
                 // In tutorial mode only the first pack can be tapped. The back button is excluded
                 // by the check above and falls through to the base state.
-                if (button == 0)
+                if (button == ASTEROID_BUTTON)
                 {
                     return GameButtonState.ClickableNormal;
                 }
@@ -361,9 +361,9 @@ namespace BubblePop.Screens
 
         private void UpdateButtonPositions()
         {
-            // Only the five pack buttons scroll with the map. The back button, index 5, keeps its
-            // fixed screen position.
-            for (int b = 0; b < 5; ++b)
+            // Only the five pack buttons scroll with the map. The back button keeps its fixed
+            // screen position.
+            for (int b = ASTEROID_BUTTON; b <= NOVA_BUTTON; ++b)
             {
                 GameButton button = mainDraw.Buttons[b];
                 button.Center = button.OrigCenter + currentPosition;

@@ -17,7 +17,7 @@ namespace BubblePop.Utils.Actions
         {
             // The shift builds up every frame instead of being reset, so the position drifts by
             // the running sum.
-            base.Owner.Position -= new Vector2(0f, (float)(Math.Sin((gameTime.TotalSeconds * 3.1415926535897931) * 2.0) * 3.0));
+            base.Owner.Position -= new Vector2(0f, (float)(Math.Sin((gameTime.TotalSeconds * Math.PI) * 2.0) * 3.0));
             base.Update(gameTime);
         }
     }
