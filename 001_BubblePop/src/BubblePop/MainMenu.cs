@@ -21,14 +21,13 @@ namespace BubblePop
 	public class MainMenu : SaladGameComponent
 	{
 		private new GameModelUI GameModel { get { return (GameModelUI)game["gameModel"]; } }
-		private GameModelUI Model { get { return (GameModelUI)game["gameModel"]; } }
 
-        private DrawMode portraitDraw = new DrawMode(1600, 960);
+        private DrawMode landscapeDraw = new DrawMode(1600, 960);
         private DrawMode snapDraw = new DrawMode(320, 768);
 
         /// <summary>
         /// Button indices follow the order of the GameButton list passed to InitializeDrawMode for
-        /// portraitDraw; changing one means reordering that list too.
+        /// landscapeDraw; changing one means reordering that list too.
         /// </summary>
         public const int SMALL_LEVELS_BUTTON = 0;
         public const int LEVELS_BUTTON = 1;
@@ -60,7 +59,7 @@ namespace BubblePop
 
 			// Small and big variants share a slot pair so that exactly one of each pair shows,
 			// depending on GameModel.GameInProgress (see GetButtonState).
-			InitializeDrawMode(portraitDraw,
+			InitializeDrawMode(landscapeDraw,
 				new GameButton(new Vector2(800, 700), "mainmenu/newgame", "mainmenu/newgamepressed", null, null, null, false, "sounds/button"), // small levels
                 new GameButton(new Vector2(800, 580), "mainmenu/bignewgame", "mainmenu/bignewgamepressed", null, null, null, false, "sounds/button"), // levels
 				new GameButton(new Vector2(800, 850), "mainmenu/classicgame", "mainmenu/classicgamepressed", null, null, null, false, "sounds/button"), // small classic
@@ -289,7 +288,7 @@ namespace BubblePop
                 {
                     // Starting level play from the menu drops any game in progress before opening
                     // the pack screen.
-                    Model.GameInProgress = false;
+                    GameModel.GameInProgress = false;
                     game.StartTransition("packScreen");
                 }
             }

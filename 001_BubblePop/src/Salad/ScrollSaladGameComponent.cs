@@ -37,7 +37,7 @@ namespace Salad
         protected float scrollVel;
         protected float scrollMoved;
 
-        protected float scrollBarDrawIndex;
+        protected float scrollBarLength;
 
         public ScrollSaladGameComponent(SaladGame game): base(game)
         {
@@ -174,11 +174,11 @@ namespace Salad
                 // Bar length is the visible fraction of the content, kept between 20% and 100%,
                 // times the track less 120 pixels; e.g. height 600 and max 1800 give 0.25 * 480 =
                 // 120.
-                scrollBarDrawIndex = MathHelper.Clamp(((float)scrollerRect.Height) / (maxScrollOffset + scrollerRect.Height), 0.2f, 1.0f) * ((float)scrollerRect.Height - MIN_SCROLL_BAR_HEIGHT * 2);
+                scrollBarLength = MathHelper.Clamp(((float)scrollerRect.Height) / (maxScrollOffset + scrollerRect.Height), 0.2f, 1.0f) * ((float)scrollerRect.Height - MIN_SCROLL_BAR_HEIGHT * 2);
             }
             else
             {
-                scrollBarDrawIndex = MathHelper.Clamp(((float)scrollerRect.Width) / (maxScrollOffset + scrollerRect.Width), 0.2f, 1.0f) * ((float)scrollerRect.Width - MIN_SCROLL_BAR_HEIGHT * 2);
+                scrollBarLength = MathHelper.Clamp(((float)scrollerRect.Width) / (maxScrollOffset + scrollerRect.Width), 0.2f, 1.0f) * ((float)scrollerRect.Width - MIN_SCROLL_BAR_HEIGHT * 2);
             }
         }
 
@@ -188,11 +188,11 @@ namespace Salad
             {
                 // Position uses the offset clamped to the real range, so overscroll does not push
                 // the bar past its track; Math.Max avoids dividing by zero when nothing scrolls.
-                game.Util.DrawRectangle(batch, new Rectangle(scrollerRect.X + scrollerRect.Width - SCROLL_BAR_WIDTH * 2, (int)(scrollerRect.Y + SCROLL_BAR_WIDTH + (MathHelper.Clamp(scrollOffset, 0, maxScrollOffset) / Math.Max(1, maxScrollOffset)) * ((float)scrollerRect.Height - scrollBarDrawIndex - (SCROLL_BAR_WIDTH * 2)) + 0.5f), SCROLL_BAR_WIDTH, (int)(scrollBarDrawIndex + 0.5f)), color);
+                game.Util.DrawRectangle(batch, new Rectangle(scrollerRect.X + scrollerRect.Width - SCROLL_BAR_WIDTH * 2, (int)(scrollerRect.Y + SCROLL_BAR_WIDTH + (MathHelper.Clamp(scrollOffset, 0, maxScrollOffset) / Math.Max(1, maxScrollOffset)) * ((float)scrollerRect.Height - scrollBarLength - (SCROLL_BAR_WIDTH * 2)) + 0.5f), SCROLL_BAR_WIDTH, (int)(scrollBarLength + 0.5f)), color);
             }
             else
             {
-                game.Util.DrawRectangle(batch, new Rectangle((int)(scrollerRect.X + MIN_SCROLL_BAR_HEIGHT + (MathHelper.Clamp(scrollOffset, 0, maxScrollOffset) / Math.Max(1, maxScrollOffset)) * ((float)scrollerRect.Width - scrollBarDrawIndex - (MIN_SCROLL_BAR_HEIGHT * 2)) + 0.5f), scrollerRect.Y + scrollerRect.Height - SCROLL_BAR_WIDTH * 2, (int)(scrollBarDrawIndex + 0.5f), SCROLL_BAR_WIDTH), color);
+                game.Util.DrawRectangle(batch, new Rectangle((int)(scrollerRect.X + MIN_SCROLL_BAR_HEIGHT + (MathHelper.Clamp(scrollOffset, 0, maxScrollOffset) / Math.Max(1, maxScrollOffset)) * ((float)scrollerRect.Width - scrollBarLength - (MIN_SCROLL_BAR_HEIGHT * 2)) + 0.5f), scrollerRect.Y + scrollerRect.Height - SCROLL_BAR_WIDTH * 2, (int)(scrollBarLength + 0.5f), SCROLL_BAR_WIDTH), color);
             }
         }
     }

@@ -846,18 +846,18 @@ namespace BubblePop.GameModel
                         MainDraw.BaseWidth + (int) (3*DrawMode.Translate.X/DrawMode.Scale.X),
                         MainDraw.BaseHeight + (int) (3*DrawMode.Translate.Y/DrawMode.Scale.Y)), new Color(0f, 0f, 0f, newAlpha)*MathHelper.Clamp((float) (tutorialFadeTimer.TotalSeconds/TRANSITION_FADE_TIME.TotalSeconds),0,1));
 
-                    bool isTrue = true;
+                    bool allPlaced = true;
                     foreach (var bubble in Bubbles)
                     {
                         if (bubble != null && !bubble.IsPlaced)
                         {
-                            isTrue = false;
+                            allPlaced = false;
                             break;
                         }
                     }
                     if (!checkBoard && NoAnimationOnBoard)
                     {
-                        if (isTrue)
+                        if (allPlaced)
                         {
                             if (CurrentLevelId == 1 && tutorialStep < FirstTutorialBubbles.Count())
                             {
@@ -1020,8 +1020,8 @@ namespace BubblePop.GameModel
 
         public void DrawGlowEffect(GameTime gameTime)
         {
-            int arrowRow = 0;  
-            int arrowCollumn = BoardGrid.Height - 1;
+            int leftColumn = 0;
+            int bottomRow = BoardGrid.Height - 1;
 
             Texture2D glowTexture = AssetHelper.GetTexture("gamemodel/glow");
             Vector2 origGlow = new Vector2(glowTexture.Width, glowTexture.Height)/2;
@@ -1030,9 +1030,7 @@ namespace BubblePop.GameModel
                 for (int j = 0; j < Bubbles.GetLength(1); j++)
                 {
                     Bubble bubble = Bubbles[i, j];
-                    // arrowRow is compared with X and arrowCollumn with Y, so the glows mark the
-                    // left column and the bottom row.
-                    if (bubble != null && bubble.X == arrowRow)
+                    if (bubble != null && bubble.X == leftColumn)
                     {
                         if (bubble.Y < BoardGrid.Height - 1)
                         {
@@ -1081,16 +1079,16 @@ namespace BubblePop.GameModel
                             }
                         }
 
-                        bool gloweff2 = true;
+                        bool nothingAbove = true;
                         for (int d = bubble.Y - 1; d >= 0; d--)
                         {
                             if (Bubbles[bubble.X, d] != null)
                             {
-                                gloweff2 = false;
+                                nothingAbove = false;
                                 break;
                             }
                         }
-                        if (gloweff2)
+                        if (nothingAbove)
                         {
                             // The top glow grows as a column's top bubble nears the top edge: at Y
                             // 0 it is 1.0, and at Y 5 or more it is 0.
@@ -1110,7 +1108,7 @@ namespace BubblePop.GameModel
                         }
                     }
 
-                    if (bubble != null && bubble.Y == arrowCollumn)
+                    if (bubble != null && bubble.Y == bottomRow)
                     {
                         if (bubble.X > 0 && bubble.X < BoardGrid.Width - 1)
                         {

@@ -498,10 +498,10 @@ namespace BubblePop.GameModel
             {
                 GraphicsDevice.Clear(new Color(25, 54, 59));
                 Texture2D SnapPattern = AssetHelper.GetTexture("snaptile");
-                float Xscale = (float)DrawMode.BaseWidth / (float)SnapPattern.Width;
-                int TransitioningYsize = (int)(Xscale * (float)SnapPattern.Height + 0.5);
+                float Xscale = (float)DrawMode.BaseWidth / SnapPattern.Width;
+                int scaledHeight = (int)(Xscale * SnapPattern.Height + 0.5);
                 batch.Draw(SnapPattern,
-                    new Rectangle(0, (DrawMode.BaseHeight - TransitioningYsize) / 2, DrawMode.BaseWidth, TransitioningYsize),
+                    new Rectangle(0, (DrawMode.BaseHeight - scaledHeight) / 2, DrawMode.BaseWidth, scaledHeight),
                     Color.White);
             }
             else

@@ -11,7 +11,7 @@ namespace BubblePop.Screens
     /// </summary>
     public class LevelsScreen : SaladGameComponent
     {
-        private DrawMode portraitDraw = new DrawMode(1600, 960);
+        private DrawMode landscapeDraw = new DrawMode(1600, 960);
         private DrawMode snapDraw = new DrawMode(320, 768);
         private static readonly Color FONT_COLOR = new Color(44, 65, 74);
         /// <summary>
@@ -54,7 +54,7 @@ namespace BubblePop.Screens
             levGameButtons[levGameButtons.Length - 1] = new GameButton(new Vector2(80, 80), "backbutton", "pressedbackbutton", null, null, null, false, "sounds/button", 1, -1);
 
 
-            InitializeDrawMode(portraitDraw, levGameButtons);
+            InitializeDrawMode(landscapeDraw, levGameButtons);
             InitializeDrawMode(snapDraw, null);
         }
 
@@ -189,7 +189,7 @@ namespace BubblePop.Screens
             {
                 if ((AppSettingsManager.AppSettings.PackId - 1) * BACK_BUTTON + i + 1 <= AppSettingsManager.AppSettings.UnlockedLevel)
                 {
-                    batch.DrawCenteredString(AssetHelper.GetFont("fonts/derza56"), (i + 1).ToString(), portraitDraw.Buttons[i].Center, FONT_COLOR);
+                    batch.DrawCenteredString(AssetHelper.GetFont("fonts/derza56"), (i + 1).ToString(), landscapeDraw.Buttons[i].Center, FONT_COLOR);
                 }
             }
         }

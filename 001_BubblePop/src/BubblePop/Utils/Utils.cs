@@ -200,17 +200,16 @@ namespace BubblePop.Utils
 
             if (omega == 0d) { return to; }
 
-            // Holds sin(omega), not its inverse; it is the divisor below.
-            double invSinOmega = Math.Sin(omega);
+            double sinOmega = Math.Sin(omega);
 
             // Opposite directions have no single plane to turn in and sin(pi) is about zero, so
             // the turn goes through the perpendicular of from.
-            if (invSinOmega < 1e-6)
+            if (sinOmega < 1e-6)
             {
                 return (float)Math.Cos(step * omega) * from + (float)Math.Sin(step * omega) * from.Perpendicular();
             }
 
-            return (float)(Math.Sin((1 - step) * omega) / invSinOmega) * from + (float)(Math.Sin(step * omega) / invSinOmega) * to;
+            return (float)(Math.Sin((1 - step) * omega) / sinOmega) * from + (float)(Math.Sin(step * omega) / sinOmega) * to;
         }
 
         public static float LookTo(this Vector2 from, Vector2 target)

@@ -21,14 +21,13 @@ namespace BubblePop.Utils.Actions
             if (!base.IsEnd)
             {
                 double delta;
-                double num2;
+                double phase;
 
-                TimeSpan durationValue = Duration;
                 // 2 seconds with 4 blinks gives 0.5 s cycles, visible for the first 0.25 s of
                 // each.
-                delta = durationValue.TotalSeconds / this.MyBlinkCount;
-                num2 = base.Elapsed.TotalSeconds % delta;
-                base.Owner.Visible = num2 <= (delta / 2.0);
+                delta = Duration.TotalSeconds / this.MyBlinkCount;
+                phase = base.Elapsed.TotalSeconds % delta;
+                base.Owner.Visible = phase <= (delta / 2.0);
             }
             else
             {
