@@ -48,7 +48,7 @@ namespace BubblePop.Tests
         }
 
         [Fact]
-        public void J17_Ads_MenuCornerAndGameBanner()
+        public void Ads_MenuCornerAndGameBanner()
         {
             var server = WombatLibTests.Server;
             server.AdType = 3;

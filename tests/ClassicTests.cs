@@ -77,7 +77,7 @@ namespace BubblePop.Tests
         }
 
         [Fact]
-        public void J10_Classic_DifficultyStartsRandomBoard()
+        public void Classic_DifficultyStartsRandomBoard()
         {
             StartClassic(1);
             Assert.True(AppSettingsManager.AppSettings.ClassicMode);
@@ -104,7 +104,7 @@ namespace BubblePop.Tests
         }
 
         [Fact]
-        public void J11_ClassicGameOver_RenameReplaySavesScore()
+        public void ClassicGameOver_RenameReplaySavesScore()
         {
             StartClassic(0);
             var dialog = GameOver(1500);
@@ -177,7 +177,7 @@ namespace BubblePop.Tests
         }
 
         [Fact]
-        public void J12_HighScores_LocalGlobalFindMeRename()
+        public void HighScores_LocalGlobalFindMeRename()
         {
             GameHost.Start();
             string me = AppSettingsManager.SaladSettings.PlayerId;

@@ -116,7 +116,7 @@ namespace BubblePop.Tests
         }
 
         [Fact]
-        public void J02_ChoosePack_TutorialGoesToFirstLevel_UnlockedPacksOpenLevels()
+        public void ChoosePack_TutorialGoesToFirstLevel_UnlockedPacksOpenLevels()
         {
             Start();
             var menu = Screen("mainMenu");
@@ -150,7 +150,7 @@ namespace BubblePop.Tests
         }
 
         [Fact]
-        public void J03_ChooseLevel_UnlockedWithStars_LoadsItsFile()
+        public void ChooseLevel_UnlockedWithStars_LoadsItsFile()
         {
             Start();
             var levels = Screen("levelScreen");
@@ -175,7 +175,7 @@ namespace BubblePop.Tests
         }
 
         [Fact]
-        public void J04_PlayLevel_PopsGroupsColumnsFallAndClose()
+        public void PlayLevel_PopsGroupsColumnsFallAndClose()
         {
             OpenLevel(1, 1);
             Tap(0, 5); // the violet band under the red top-left block
@@ -188,7 +188,7 @@ namespace BubblePop.Tests
         }
 
         [Fact]
-        public void J05_Tutorial_FreshProfile_GatedTapsRunIntoLevelTwoThenEnds()
+        public void Tutorial_FreshProfile_GatedTapsRunIntoLevelTwoThenEnds()
         {
             Start();
             Do(() => G["mainMenu"].ButtonSelected(1));
@@ -216,7 +216,7 @@ namespace BubblePop.Tests
         }
 
         [Fact]
-        public void J06_Undo_ButtonAndCtrlZ_HoldToRestartConfirms()
+        public void Undo_ButtonAndCtrlZ_HoldToRestartConfirms()
         {
             OpenLevel(1, 1);
             var start = Board();
@@ -250,7 +250,7 @@ namespace BubblePop.Tests
         }
 
         [Fact]
-        public void J07_LeaveAndContinue_SameBoardBack()
+        public void LeaveAndContinue_SameBoardBack()
         {
             OpenLevel(1, 1);
             Tap(0, 5);
@@ -273,7 +273,7 @@ namespace BubblePop.Tests
         }
 
         [Fact]
-        public void J08_LevelComplete_StarsCountUpSavedUnlocked_ReplayAndNext()
+        public void LevelComplete_StarsCountUpSavedUnlocked_ReplayAndNext()
         {
             OpenLevel(1, 1);
             Do(() => S.UnlockedLevel = 1);
@@ -304,7 +304,7 @@ namespace BubblePop.Tests
         }
 
         [Fact]
-        public void J09_NextAfterLastLevel_CongratsThenClassic()
+        public void NextAfterLastLevel_CongratsThenClassic()
         {
             OpenLevel(5, 20);
             SetBoard("1", "1");

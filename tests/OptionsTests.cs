@@ -44,7 +44,7 @@ namespace BubblePop.Tests
         }
 
         [Fact]
-        public void J13_Options_ShapesSoundMusic_ToggledAndSaved()
+        public void Options_ShapesSoundMusic_ToggledAndSaved()
         {
             GameHost.Start();
             StartLevelGame();
@@ -93,7 +93,7 @@ namespace BubblePop.Tests
         }
 
         [Fact]
-        public void J14_Help_ShowsInstructionsOverGame_BackRemovesThem()
+        public void Help_ShowsInstructionsOverGame_BackRemovesThem()
         {
             GameHost.Start();
             var root = MainActivity.Instance.RootLayout;
@@ -113,7 +113,7 @@ namespace BubblePop.Tests
         }
 
         [Fact]
-        public void J15_RateAndMoreGames_StartMarketIntentsOnce_FlagSaved()
+        public void RateAndMoreGames_StartMarketIntentsOnce_FlagSaved()
         {
             GameHost.Start();
             int reviews = Intents(Review), more = Intents(MoreGames);
@@ -183,7 +183,7 @@ namespace BubblePop.Tests
         }
 
         [Fact]
-        public void J16_SaveOnExit_RestoreAtStart_OnGameScreen()
+        public void SaveOnExit_RestoreAtStart_OnGameScreen()
         {
             GameHost.Start();
             StartLevelGame();

@@ -30,7 +30,7 @@ namespace BubblePop.Tests
     public class DesktopStartTests
     {
         [Fact]
-        public void J01_DesktopStart_LoadsThenShowsMainMenu()
+        public void DesktopStart_LoadsThenShowsMainMenu()
         {
             GameHost.Do(GameHost.Stop);
             MainActivity.Instance = null;
@@ -77,7 +77,7 @@ namespace BubblePop.Tests
     public class StartTests
     {
         [Fact]
-        public void J19_BackButton_OnEachScreen()
+        public void BackButton_OnEachScreen()
         {
             GameHost.Start();
             var menu = (MainMenu)GameHost.Screen("mainMenu");

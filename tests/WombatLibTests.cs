@@ -124,7 +124,7 @@ namespace BubblePop.Tests
         }
 
         [Fact]
-        public void J17_AdView_ShowsHouseAdAndClicks()
+        public void AdView_ShowsHouseAdAndClicks()
         {
             string key = NewKey();
             WombatAdView.DidInit = false;
@@ -182,7 +182,7 @@ namespace BubblePop.Tests
         }
 
         [Fact]
-        public void J18_Experiments_SessionAnswerSetsFields()
+        public void Experiments_SessionAnswerSetsFields()
         {
             Experiments.Colour = ButtonColour.Blue;
             Experiments.Layout = MenuLayout.Tall;
