@@ -20,7 +20,7 @@ namespace BubblePop
 	/// </summary>
 	public class MainMenu : SaladGameComponent
 	{
-		private new GameModelUI GameModel { get { return (GameModelUI)game["gameModel"]; } }
+		private GameModelUI GameModel { get { return (GameModelUI)game["gameModel"]; } }
 
         private DrawMode landscapeDraw = new DrawMode(1600, 960);
         private DrawMode snapDraw = new DrawMode(320, 768);

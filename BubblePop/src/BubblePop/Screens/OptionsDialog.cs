@@ -18,7 +18,7 @@ namespace BubblePop.Screens
 	/// </summary>
 	class OptionsDialog : SaladGameComponent
 	{
-		public new MainMenu MainMenu { get { return (MainMenu)game["mainMenu"]; } }
+		public MainMenu MainMenu { get { return (MainMenu)game["mainMenu"]; } }
 
         private DrawMode mainDraw = new DrawMode(1600, 960);
         private DrawMode snapDraw = new DrawMode(320, 768);
