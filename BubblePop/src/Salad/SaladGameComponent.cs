@@ -387,6 +387,15 @@ namespace Salad
             return GameButtonState.ClickableNormal;
         }
 
+        /// <summary>
+        /// The states in which a touch, a click or keyboard activation fires the button.
+        /// </summary>
+        static bool IsClickable(GameButtonState state)
+        {
+            return state == GameButtonState.ClickableNormal || state == GameButtonState.ClickableGrey
+                || state == GameButtonState.ClickableHighlighted || state == GameButtonState.ClickableInvisible;
+        }
+
         internal virtual void OnBackButton()
         {
             if (Parent != null && Parent.ActiveChild != null)
@@ -540,9 +549,7 @@ namespace Salad
 						{
 							if (DrawMode.Buttons[buttonIndex].Contains(location.Position))
 							{
-								GameButtonState state = GetButtonState(buttonIndex);
-								if (state == GameButtonState.ClickableNormal || state == GameButtonState.ClickableGrey || state == GameButtonState.ClickableHighlighted
-									|| state == GameButtonState.ClickableInvisible)
+								if (IsClickable(GetButtonState(buttonIndex)))
 								{
 									if (DrawMode.Buttons[buttonIndex].Sound != null)
 									{
@@ -573,14 +580,11 @@ namespace Salad
 						{
 							if (buttonTouchId[buttonIndex] == location.Id)
 							{
-								GameButtonState state = GetButtonState(buttonIndex);
-
                                 // The action fires only if the touch is still over the button and
                                 // the button is still clickable on release.
                                 if (buttonSelected[buttonIndex])
                                 {
-									if (state == GameButtonState.ClickableNormal || state == GameButtonState.ClickableGrey || state == GameButtonState.ClickableHighlighted
-										|| state == GameButtonState.ClickableInvisible)
+									if (IsClickable(GetButtonState(buttonIndex)))
 									{
 										ButtonSelected(buttonIndex);
 									}
@@ -681,9 +685,7 @@ namespace Salad
                     // Like a touch, activation fires the focused button only while it is clickable.
                     if (game.IsKeyPressed(Keys.Space) || game.IsKeyPressed(Keys.Enter))
                     {
-                        GameButtonState state = GetButtonState(curKeyboardButton);
-                        if (state == GameButtonState.ClickableNormal || state == GameButtonState.ClickableGrey || state == GameButtonState.ClickableHighlighted
-                            || state == GameButtonState.ClickableInvisible)
+                        if (IsClickable(GetButtonState(curKeyboardButton)))
                         {
                             ButtonSelected(curKeyboardButton);
                         }
